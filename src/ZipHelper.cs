@@ -1,0 +1,98 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Threading.Tasks;
+
+namespace garteBex
+{
+  class ZipHelper
+  {
+    public static async Task UnZipFile(string sourceFile, string destinationDirectoryFullPath, DownloadProcess installhandler = null, string filePrefix = null, string replaseFrom = null, string replaseTo = null)
+    {
+      MainWindow.installInProgressCounter++;
+      try
+      {
+        string destinationRoot = destinationDirectoryFullPath.EndsWith(Path.DirectorySeparatorChar.ToString()) ? destinationDirectoryFullPath : destinationDirectoryFullPath + Path.DirectorySeparatorChar;
+        using (FileStream fs = File.OpenRead(sourceFile))
+        {
+          ZipArchive source = new ZipArchive(fs, ZipArchiveMode.Read);
+          if (installhandler != null)
+            installhandler.SetProgress(0);
+          int count = 0;
+          foreach (ZipArchiveEntry entry in source.Entries)
+          {
+            count++;
+            string fileDestinationPath = Path.GetFullPath(Path.Combine(destinationDirectoryFullPath, (filePrefix != null ? filePrefix : "") + entry.FullName));
+            if (replaseFrom != null && replaseTo != null)
+            {
+              fileDestinationPath = fileDestinationPath.Replace(replaseFrom, replaseTo);
+            }
+
+            if (!fileDestinationPath.StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))
+              throw new IOException("File is extracting to outside of the folder specified.");
+
+            if (Path.GetFileName(fileDestinationPath).Length == 0)
+            {
+              // if it is a directory:
+              if (entry.Length != 0)
+                throw new IOException("Directory entry with data.");
+              Directory.CreateDirectory(fileDestinationPath);
+            }
+            else
+            {
+              // if it is a file:
+              // Create containing directory:
+              try
+              {
+                Directory.CreateDirectory(Path.GetDirectoryName(fileDestinationPath));
+                entry.ExtractToFile(fileDestinationPath, overwrite: true);
+              }
+              catch
+              {
+              }
+            }
+
+            if (installhandler != null)
+            {
+              int progValue = (int)(100.0 / source.Entries.Count * count);
+              installhandler.SetProgress(progValue);
+              // Task.Delay is fundamental for the visualization: 
+              // it calls .Tick and thus the visualization is triggered.
+            }
+            await Task.Delay(1);
+          }
+          fs.Close();
+        }
+      }
+      catch
+      {
+      }
+      MainWindow.installInProgressCounter--;
+    }
+
+    public static bool FolderExists(string storageFolder, string subFolderName)
+    {
+      try
+      {
+        return Directory.Exists(Path.GetFullPath(Path.Combine(storageFolder, subFolderName)));
+      }
+      catch (FileNotFoundException)
+      {
+        return false;
+      }
+    }
+
+    public static bool RenameFolder(string oldname, string newname, string subFolderName)
+    {
+      try
+      {
+        Directory.Move(Path.GetFullPath(Path.Combine(oldname, subFolderName)), Path.GetFullPath(Path.Combine(newname, subFolderName)));
+        return true;
+      }
+      catch (FileNotFoundException)
+      {
+        return false;
+      }
+    }
+  }
+}
