@@ -6,7 +6,6 @@ using CefSharp;
 using CefSharp.Wpf;
 
 using System.Resources;
-using garteBex.Properties.Strings;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Threading;

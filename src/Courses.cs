@@ -1799,7 +1799,7 @@ namespace garteBex
                         await DownloadLessonResults(courseItem);
                     }
                 }
-                garteBex.Lesson.LessonState state = new garteBex.Lesson.LessonState();
+                LessonState state = new LessonState();
                 await state.ParseLessonResultsAndStates(courseItem, true);
 
                 return;

@@ -63,7 +63,7 @@ internal class JWT
     public static async System.Threading.Tasks.Task<bool> ObtainToken()
     {
         // Renewal order: a deeplink session first tries its refresh token and falls back to name
-        // and password if that fails. A tokenType.pearson session uses only the tokenId exchange
+        // and password if that fails. A tokenType.evsanor session uses only the tokenId exchange
         // and has no fallback. Any exception yields false.
         try
         {
@@ -71,7 +71,7 @@ internal class JWT
             {
                 if (await LoginByToken(refreshToken)) return true;
             }
-            if (tokenType == tokenType.pearson)
+            if (tokenType == tokenType.evsanor)
             {
                 return (await JWTTokenByPearsonToken());
             }
@@ -110,7 +110,7 @@ internal class JWT
             {
                 System.Json.JsonValue json = System.Json.JsonValue.Parse(mcourserResp.data);
                 token = Courses.GetJSONValue(json, "token", false);
-                tokenType = tokenType.pearson;
+                tokenType = tokenType.evsanor;
                 return true;
             }
         }

@@ -1,5 +1,4 @@
 using garteBex;
-using garteBex.Properties.Strings;
 using System;
 using System.Text;
 using System.Reflection;

@@ -145,7 +145,7 @@ namespace garteBex
                 downloadCounter += value;
                 if (downloadCounter < 0) downloadCounter = 0;
                 m_MainPage.DownloadStatusBlock.Opacity = downloadCounter > 0 ? 0.7 : 0.1;
-                m_MainPage.DownloadStatusProgress.Value = (double)downloadCounter / (double)Lesson.Courses.maxDownloadThread * 100;
+                m_MainPage.DownloadStatusProgress.Value = (double)downloadCounter / (double)Courses.maxDownloadThread * 100;
                 await Task.Delay(2);
             });
         }
@@ -183,7 +183,7 @@ namespace garteBex
             width = e.NewSize.Width - HorizontalToolbar.ActualWidth;
             height = e.NewSize.Height;
 
-            columns = (int)((width - 20) / (Lesson.Courses.panelWidth + 40));
+            columns = (int)((width - 20) / (Courses.panelWidth + 40));
 
             if(PropertyChanged!=null)
             {

@@ -1,4 +1,3 @@
-using garteBex.Properties.Strings;
 using System;
 using System.Windows;
 using System.Windows.Controls;

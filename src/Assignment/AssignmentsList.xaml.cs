@@ -49,7 +49,7 @@ namespace garteBex.Assignment
             // The list is cleared before rebuilding, so repeated shows do not keep items from
             // earlier ones.
             mAssList.Items.Clear();
-            Assignment.Assignments.BuildAssView(mAssList,ItemTapped);
+            Assignments.BuildAssView(mAssList,ItemTapped);
 
 
 

@@ -1,4 +1,3 @@
-using garteBex.Common;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;

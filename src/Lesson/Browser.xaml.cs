@@ -74,7 +74,7 @@ namespace garteBex.Lesson
             WorkLink.Text = Local.LK("BrowserFenrorixHeaderExport");
             FileLink.Text = Local.LK("BrowserFenrorixHeaderFiles");
  
-            if (App.pridaZaVersion == pridaZaVersion.telveMex)
+            if (App.pridaZaVersion == pridaZaVersion.mTalent)
                 telveMexToolbar.Visibility = Visibility.Visible;
             else telveMexToolbar.Visibility = Visibility.Collapsed;
 
@@ -211,10 +211,10 @@ namespace garteBex.Lesson
 
                 switch (App.pridaZaVersion)
                 {
-                    case pridaZaVersion.telveMex:
+                    case pridaZaVersion.mTalent:
                         html += "fullScreen=1&amp;phone=1&amp;";
                         break;
-                    case pridaZaVersion.ralsavia:
+                    case pridaZaVersion.eucionica:
                         html += "fullScreen=2&amp;";
                         break;
                 }

@@ -1,4 +1,3 @@
-using garteBex.Localization;
 using System;
 using System.IO;
 using System.Net.Http;
@@ -187,7 +186,7 @@ namespace garteBex.Lesson
             LessDescr.Text = focusItem.Name;
             installButton.Content = Helpers.CreateIconButtonContent("appbar.page.download.png", focusItem.resourceType == "file" ? Local.LK("ResourceGetButton") : Local.LK("LessonButtonInstall"), false, false);
             runButton.Content = Helpers.CreateIconButtonContent("appbar.page.edit.png", focusItem.resourceType == "file" ? Local.LK("ResourceOpenButton") : Local.LK("LessonButtonRun"), false, false);            
-            cmSize.Text = Local.LK("LessonSize") + " " + Helpers.FormatFileSize((Int64)focusItem.size);
+            cmSize.Text = Local.LK("LessonSize") + " " + Helpers.FormatFileSize(focusItem.size);
             LoadResults(focusItem);
             installProgress.Foreground = new SolidColorBrush(ItemInfo.downloadProgressColor);
             installProgress.Background = new SolidColorBrush(ItemInfo.downloadProgressBackground);
@@ -220,7 +219,7 @@ namespace garteBex.Lesson
             if (focusItem.isNewLessonVersion)
             {
                 installButton.Style = this.Resources["mButtonRed"] as Style;
-                installButton.Content = Helpers.CreateIconButtonContent("appbar.page.download.png", Local.LK("LessonButtonUpdate") + " " + Helpers.FormatFileSize((Int64)focusItem.size), false, false);
+                installButton.Content = Helpers.CreateIconButtonContent("appbar.page.download.png", Local.LK("LessonButtonUpdate") + " " + Helpers.FormatFileSize(focusItem.size), false, false);
             }
             // A non-empty indexUrl means a copy is already installed, so installing is offered
             // only when a newer version exists.

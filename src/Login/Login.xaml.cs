@@ -485,8 +485,8 @@ namespace garteBex.Login
             
             // Sprawdzenie odtwarzacza do zajec.
             App.pridaZaVersion = pridaZaVersion.undefined;
-            if (App.currentServerName.ToLower().IndexOf("talent-server.example") >= 0) App.pridaZaVersion = pridaZaVersion.telveMex;
-            if (App.currentServerAddress.ToLower().IndexOf("lessons-rs.example") >= 0) App.pridaZaVersion = pridaZaVersion.ralsavia;
+            if (App.currentServerName.ToLower().IndexOf("talent-server.example") >= 0) App.pridaZaVersion = pridaZaVersion.mTalent;
+            if (App.currentServerAddress.ToLower().IndexOf("lessons-rs.example") >= 0) App.pridaZaVersion = pridaZaVersion.eucionica;
 
             mt = DateTime.Now;
             logText +=await PlayerChecker.CheckPlayer(App.currentServerApi, this);
