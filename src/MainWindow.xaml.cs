@@ -162,6 +162,11 @@ namespace garteBex
             AppBarDoubleView1Text.Text = Local.LK("AppBookMode2");
             AppBarDoubleView2Text.Text = Local.LK("AppBookMode3");
             AppBarSettingsText.Text = Local.LK("SettingsHeader");
+            AppBarHelpText.Text = Local.LK("HelpHeader");
+            AppBarContactText.Text = Local.LK("ContactHeader");
+            AppBarAboutText.Text = Local.LK("AboutHeader");
+            AppBarMyToolsText.Text = Local.LK("AppBarMyTools");
+            AppBarMessengerText.Text = Local.LK("AppBarMessenger");
         }
 
         public int ItemsPanelColumns

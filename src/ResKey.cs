@@ -4,7 +4,7 @@ using System.Windows.Markup;
 namespace garteBex
 {
     /// <summary>
-    /// XAML: {garteBex:ResKey Key} gives Local.LK("Key").
+    /// XAML: {garteBex:ResKey Key} gives the text that Local.LK finds for Key.
     /// </summary>
     public class ResKey : MarkupExtension
     {
