@@ -254,6 +254,7 @@ namespace garteBex.Lesson
                 }
                 else
                 {
+                    previewOnly = false;
                     ReadOnlyMessage.Visibility = Visibility.Collapsed;
                 }
 
