@@ -16,17 +16,12 @@ namespace garteBex
         }
 
         /// <summary>
-        /// Never throws: it is called from the unhandled-exception handler.
+        /// Never throws (Log.Write swallows its errors): it is called from the unhandled-exception
+        /// handler.
         /// </summary>
         public static void PostAnalitycs(string eventName, string text, bool sendNow = true)
         {
-            try
-            {
-                Log.Write("Analitycs " + eventName + ": " + text);
-            }
-            catch
-            {
-            }
+            Log.Write("Analitycs " + eventName + ": " + text);
         }
     }
 }

@@ -23,11 +23,9 @@ namespace CefSharp
 
     public static class Cef
     {
-        public static CefSettings Settings { get; private set; }
-
+        // No Chromium to start.
         public static bool Initialize(CefSettings settings)
         {
-            Settings = settings;
             return true;
         }
     }
@@ -66,13 +64,11 @@ namespace CefSharp
 
     public class JavascriptObjectRepository : IJavascriptObjectRepository
     {
-        private readonly Dictionary<string, object> objects = new Dictionary<string, object>();
-
         public JavascriptBindingSettings Settings { get; } = new JavascriptBindingSettings();
 
+        // No page here to bind the object into.
         public void Register(string name, object objectToBind, bool isAsync, BindingOptions options)
         {
-            objects.Add(name, objectToBind);
         }
     }
 
