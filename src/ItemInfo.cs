@@ -94,7 +94,7 @@ namespace garteBex
         public string checksCount = "0";
         public string errorsCount = "0";
         public string mistakesCount = "0";
-        public string spentTime;
+        public string spentTime = "0";
         public DateTime dueDate;
         public DateTime modifiedDate = new DateTime();
 

@@ -175,6 +175,7 @@ namespace garteBex
                     ServerInfo server = new ServerInfo();
                     server.serverName = "www.portal.example";
                     server.serverURL = "https://portal-main.example/api/";
+                    server.serverAddress = "https://portal-main.example";
                     server.serverID = "portalexample";
                     server.serverLang = "en-us";
                     server.serverLocale = "1033";
@@ -183,6 +184,7 @@ namespace garteBex
                     server = new ServerInfo();
                     server.serverName = "www.portal-mx.example";
                     server.serverURL = "https://portal-mx.example/api/";
+                    server.serverAddress = "https://portal-mx.example";
                     server.serverID = "portalmxexample";
                     server.serverLang = "es-mx";
                     server.serverLocale = "1034";
@@ -191,6 +193,7 @@ namespace garteBex
                     server = new ServerInfo();
                     server.serverName = "www.portal-pl.example";
                     server.serverURL = "https://portal-pl.example/api/";
+                    server.serverAddress = "https://portal-pl.example";
                     server.serverID = "portalplexample";
                     server.serverLang = "pl";
                     server.serverLocale = "1045";
@@ -199,6 +202,7 @@ namespace garteBex
                     server = new ServerInfo();
                     server.serverName = "www.portal-africa.example";
                     server.serverURL = "https://portal-africa.example/api/";
+                    server.serverAddress = "https://portal-africa.example";
                     server.serverID = "portalafricaexample";
                     server.serverLang = "en-us";
                     server.serverLocale = "1033";

@@ -86,7 +86,7 @@ namespace garteBex
     {
       try
       {
-        Directory.Move(Path.GetFullPath(Path.Combine(oldname, subFolderName)), Path.GetFullPath(Path.Combine(newname, subFolderName)));
+        Directory.Move(Path.GetFullPath(Path.Combine(subFolderName, oldname)), Path.GetFullPath(Path.Combine(subFolderName, newname)));
         return true;
       }
       catch (FileNotFoundException)
