@@ -77,7 +77,6 @@ namespace garteBex
       Dispatcher.UnhandledException += OnDispatcherUnhandledException;
       var settings = new CefSettings();
       settings.CefCommandLineArgs.Add("enable-speech-dispatcher", "1");
-      settings.CefCommandLineArgs.Add("disable-web-security");
       Cef.Initialize(settings);
     }
 

@@ -68,7 +68,7 @@ namespace garteBex
                                 // A fraction becomes a whole percentage, truncated and not
                                 // rounded. For example "0.857" gives 85.7, which is stored as
                                 // "85". A missing or unparseable score becomes "0".
-                                m_score = (int)(double.Parse(course.score, CultureInfo.InvariantCulture) * 100);
+                                m_score = (int)Math.Round(double.Parse(course.score, CultureInfo.InvariantCulture) * 100, 9);
                             }
                             catch { }
                             course.score = m_score.ToString();
@@ -279,7 +279,7 @@ namespace garteBex
 
                         foreach (var item in m_assignments.m_childItems)
                         {
-                            if (!item.isDownloaded)
+                            while (!item.isDownloaded)
                             {
                                 await Task.Delay(500);
                                 continue;
@@ -402,7 +402,7 @@ namespace garteBex
                     }
                     catch { }
 
-                    if (download) DownloadAssState(courseItem);
+                    if (download) await DownloadAssState(courseItem);
                 }
 
                 // Without a download, the state comes only from files already saved on this
@@ -668,7 +668,7 @@ namespace garteBex
                         {
                             // Same conversion as when syncing: a fraction becomes a truncated
                             // percentage, for example "0.5" gives "50".
-                            m_score = (int)(double.Parse(courseItem.score, CultureInfo.InvariantCulture) * 100);
+                            m_score = (int)Math.Round(double.Parse(courseItem.score, CultureInfo.InvariantCulture) * 100, 9);
                         }
                         catch { }
                         courseItem.score = m_score.ToString();
@@ -698,7 +698,7 @@ namespace garteBex
                 int m_score = 0;
                 try
                 {
-                    m_score = (int)(double.Parse(courseItem.score, CultureInfo.InvariantCulture) * 100);
+                    m_score = (int)Math.Round(double.Parse(courseItem.score, CultureInfo.InvariantCulture) * 100, 9);
                 }
                 catch { }
                 courseItem.score = m_score.ToString();

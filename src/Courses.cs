@@ -1148,7 +1148,7 @@ namespace garteBex
 
                 value = value.Replace("&lt;", "<");
                 value = value.Replace("&gt;", ">");
-                value = value.Replace("&quot;", " ");
+                value = value.Replace("&quot;", "\"");
 
                 value = value.Replace("&apos;", "'");
 
@@ -1160,7 +1160,7 @@ namespace garteBex
                 value = value.Replace("&rdquo;", "”");
                 value = value.Replace("&ndash;", " ");
                 value = value.Replace("&oacute;", "ó");
-                for (int tt = 8208; tt < 8213; tt++) value = value.Replace(tt.ToString(), "-");
+                for (int tt = 8208; tt < 8213; tt++) value = value.Replace(((char)tt).ToString(), "-");
             }
 
             catch
@@ -1389,7 +1389,7 @@ namespace garteBex
                             // The stored score is a fraction and is turned into a truncated
                             // percentage. For example, "0.875" gives 87, and empty or unparseable
                             // text gives "0".
-                            m_score = (int)(double.Parse(courseItem.score, CultureInfo.InvariantCulture) * 100);
+                            m_score = (int)Math.Round(double.Parse(courseItem.score, CultureInfo.InvariantCulture) * 100, 9);
                         }
                         catch
                         {
@@ -1437,7 +1437,7 @@ namespace garteBex
                                 int m_score = 0;
                                 try
                                 {
-                                    m_score = (int)(double.Parse(courseItem.score, CultureInfo.InvariantCulture) * 100);
+                                    m_score = (int)Math.Round(double.Parse(courseItem.score, CultureInfo.InvariantCulture) * 100, 9);
                                 }
                                 catch
                                 {
@@ -1527,7 +1527,7 @@ namespace garteBex
                         int m_score = 0;
                         try
                         {
-                            m_score = (int)(double.Parse(courseItem.score, CultureInfo.InvariantCulture) * 100);
+                            m_score = (int)Math.Round(double.Parse(courseItem.score, CultureInfo.InvariantCulture) * 100, 9);
                         }
                         catch
                         {
@@ -1574,7 +1574,7 @@ namespace garteBex
                                 int m_score = 0;
                                 try
                                 {
-                                    m_score = (int)(double.Parse(courseItem.score, CultureInfo.InvariantCulture) * 100);
+                                    m_score = (int)Math.Round(double.Parse(courseItem.score, CultureInfo.InvariantCulture) * 100, 9);
                                 }
                                 catch
                                 {
@@ -2366,6 +2366,7 @@ namespace garteBex
                     }
 
                 }
+                else downloadCourseItemThreads--;
 
                 litem.isDownloaded = true;
             }
@@ -2802,9 +2803,9 @@ namespace garteBex
                     if (await IsLessonInUpdate(m_course))
                     {
                         installErrorlog += " Update in progress";
-                        installhandler.SetMessage(Local.LK("LessonDownloadUpdateInProgress"));
+                        installhandler?.SetMessage(Local.LK("LessonDownloadUpdateInProgress"));
                         m_course.installError = true;
-                        installhandler.OnInstallEnd(-2);
+                        installhandler?.OnInstallEnd(-2);
                         m_course.installInProgress = false;
                         return;
 

@@ -199,7 +199,7 @@ namespace garteBex
 		    var ext = System.IO.Path.GetExtension(fileName).ToLower();
 		    // Falls back to "application/unknown" when the extension has no registry key or no
 		    // Content Type.
-		    var regKey = Registry.ClassesRoot.OpenSubKey(ext);
+		    using (var regKey = Registry.ClassesRoot.OpenSubKey(ext))
 		    if (regKey != null && regKey.GetValue("Content Type") != null)
 			    mimeType = regKey.GetValue("Content Type").ToString();
 		    return mimeType;
@@ -259,10 +259,13 @@ namespace garteBex
                         try
                         {                            
                             bi.BeginInit();
-                            bi.CacheOption = BitmapCacheOption.None;
-                            var stream = File.OpenRead(Path.GetFullPath(Path.Combine(App.appDataFolder, iconFile)));
-                            bi.StreamSource = stream;
-                            bi.EndInit();
+                            // Read whole at EndInit, so the icon file is closed again.
+                            bi.CacheOption = BitmapCacheOption.OnLoad;
+                            using (var stream = File.OpenRead(Path.GetFullPath(Path.Combine(App.appDataFolder, iconFile))))
+                            {
+                                bi.StreamSource = stream;
+                                bi.EndInit();
+                            }
                         }
                         catch
                         {
@@ -299,7 +302,9 @@ namespace garteBex
                 }
                 if (((int)ts.TotalMinutes > 0) | fulltime)
                 {
-                    s += (shortt | (int)ts.TotalMinutes >= 10 ? ((int)ts.TotalMinutes).ToString() : "0" + ((int)ts.TotalMinutes).ToString()) + ":";
+                    // Below the hours printed above only the minutes of the hour are left.
+                    int minutes = ms ? (int)ts.TotalMinutes : ts.Minutes;
+                    s += (shortt | minutes >= 10 ? minutes.ToString() : "0" + minutes.ToString()) + ":";
                 }
                 if (ms)
                 {

@@ -471,10 +471,10 @@ namespace garteBex
                 }
 
                 // The substring keeps the leading slash. For an icon ending in "/img/a.png", the
-                // result is serverAddress plus "/a.png".
-                String ifn = App.serverAddress + icon.Substring(i);
+                // result is serverAddress plus "/a.png"; an icon with no slash is taken whole.
+                String ifn = App.serverAddress + icon.Substring(Math.Max(i, 0));
 
-                retval = "[\"" + title + "\",\"" + id + "\",\"" + ifn + "\"]";
+                retval = "[" + new JsonPrimitive(title).ToString() + ",\"" + id + "\",\"" + ifn + "\"]";
                 return retval;
             }
             else
@@ -746,10 +746,10 @@ namespace garteBex
                                     item.files.Remove(item.files[i]);
                                     await ItemInfo.SaveOfflineData();
 
-                                    // Cached download copy: "download" plus the id with slashes
-                                    // and backslashes replaced by underscores, plus the extension
-                                    // of the name.
-                                    String tmpPath = "download" + file.id.Replace('/', '_').Replace('\\', '_') + Path.GetExtension(file.name);
+                                    // Cached download copy, named as ShowFile names it: "download"
+                                    // plus the id with / \ . + replaced by underscores, plus the
+                                    // extension of the name.
+                                    String tmpPath = "download" + file.id.Replace('/', '_').Replace('\\', '_').Replace('.', '_').Replace('+', '_') + Path.GetExtension(file.name);
 
                                     if (Courses.FileExists(tmpPath))
                                     {
@@ -869,6 +869,8 @@ namespace garteBex
                     // The whole file is held in memory, and the Int32 cast limits its length to
                     // int.MaxValue bytes.
                     byte[] fileBytes = new byte[file.file.Length];
+                    // A retry reads the same open stream again from its start.
+                    file.file.Position = 0;
                     await file.file.ReadAsync(fileBytes, 0, (Int32)file.file.Length);
 
                     int tryCounter = 0;
@@ -1195,10 +1197,11 @@ namespace garteBex
                     fClient.DefaultRequestHeaders.ExpectContinue = false;
                     JWT.AddCredentials(ref fClient);
 
-                    // The JSON is built by hand. LF is dropped before CR becomes <br/>, so CRLF
-                    // gives one break. An escaped quote is unescaped first, then every quote
-                    // becomes &quot;. Example: a CR LF "b" is sent as a<br/>&quot;b&quot;.
-                    string filesContent = "{\"text\":\"" + item.essayText.Replace( "\n", "" ).Replace( "\r", "<br/>" ).Replace("\\\"", "\"").Replace("\"", "&quot;") + "\"}";
+                    // LF is dropped before CR becomes <br/>, so CRLF gives one break. An escaped
+                    // quote is unescaped first, then every quote becomes &quot;. Example: a CR LF
+                    // "b" is sent as a<br/>&quot;b&quot;. The JSON string escapes what is left,
+                    // such as a backslash or a tab.
+                    string filesContent = "{\"text\":" + new JsonPrimitive(item.essayText.Replace( "\n", "" ).Replace( "\r", "<br/>" ).Replace("\\\"", "\"").Replace("\"", "&quot;")).ToString() + "}";
                     StringContent pcontent = new StringContent(filesContent);
                     pcontent.Headers.ContentType = System.Net.Http.Headers.MediaTypeHeaderValue.Parse("application/json; charset=utf-8");
 

@@ -78,7 +78,7 @@ internal class JWT
             // Sent without the Authorization header, because there is no usable token at this
             // point.
             JWTResponse response = await PostJSONData("jwt/obtain-token/", 
-                "{\"username\":\"" + App.userLogin + "\",\"password\":\"" + App.userPassword + "\"}",false);
+                "{\"username\":" + new JsonPrimitive(App.userLogin).ToString() + ",\"password\":" + new JsonPrimitive(App.userPassword).ToString() + "}",false);
             if (!response.isSuccess) return false;
             JsonValue json = System.Json.JsonValue.Parse(response.data);
             token = Courses.GetJSONValue(json, "token", false);
@@ -321,7 +321,8 @@ internal class JWT
         {
             HttpResponseMessage response = null;
             // Uses the same renewal loop as PutJSONData. Token requests pass addCredentials as
-            // false, so they carry no Authorization header.
+            // false, so they carry no Authorization header, and a 401 to them is final: renewing
+            // would ask for a token again.
             for (int tryCounter = 0; tryCounter < 3; tryCounter++)
             {
                 var aHandler = new System.Net.Http.HttpClientHandler();
@@ -340,7 +341,7 @@ internal class JWT
 
                 if (response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
                 {
-                    if (!(await ObtainToken()))
+                    if (!addCredentials || !(await ObtainToken()))
                     {
                         break;
                     }

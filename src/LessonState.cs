@@ -152,6 +152,7 @@ namespace garteBex
                         if (results != null)
                         {
                             itemid = Courses.GetAttribute(results, "itemid");
+                            time = Courses.GetAttribute(results, "time");
                             spentTime = Courses.GetAttribute(results, "spentTime");
                             checksCount = Courses.GetAttribute(results, "checksCount");
                             errorsCount = Courses.GetAttribute(results, "errorsCount");
@@ -204,10 +205,11 @@ namespace garteBex
                                 {
                                     PageResults page = new PageResults();
                                     page.mistake_count = Courses.GetAttribute(contact, "mistake_count");
-                                    // int.Parse throws on an empty or non-numeric count; the catch
-                                    // then ends loading with pages read so far kept and isLoaded
-                                    // still false.
-                                    mistakes += int.Parse(page.mistake_count);
+                                    // A page without a mistake count adds nothing; a non-numeric
+                                    // one throws, and the catch then ends loading with pages read
+                                    // so far kept and isLoaded still false.
+                                    if (page.mistake_count.Length > 0)
+                                        mistakes += int.Parse(page.mistake_count);
                                     page.checks_count = Courses.GetAttribute(contact, "checks_count");
                                     page.errors_count = Courses.GetAttribute(contact, "errors_count");
                                     page.score = Courses.GetAttribute(contact, "score");
@@ -443,7 +445,7 @@ namespace garteBex
                                     // Fraction to percent, truncated: "0.875" gives 87. An empty
                                     // or unparsable score gives 0; the invariant culture keeps "."
                                     // as the decimal separator.
-                                    m_iscaled = (int)(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100);
+                                    m_iscaled = (int)Math.Round(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100, 9);
                                 }
                                 catch
                                 {
@@ -550,7 +552,7 @@ namespace garteBex
                             int m_iscaled = 0;
                             try
                             {
-                                m_iscaled = (int)(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100);
+                                m_iscaled = (int)Math.Round(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100, 9);
                             }
                             catch
                             {
@@ -719,7 +721,7 @@ namespace garteBex
                         int m_iscaled = 0;
                         try
                         {
-                            m_iscaled = (int)(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100);
+                            m_iscaled = (int)Math.Round(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100, 9);
                         }
                         catch
                         {
@@ -828,7 +830,7 @@ namespace garteBex
                         int m_iscaled = 0;
                         try
                         {
-                            m_iscaled = (int)(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100);
+                            m_iscaled = (int)Math.Round(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100, 9);
                         }
                         catch
                         {
@@ -845,7 +847,9 @@ namespace garteBex
 
                         int mistakes = 0;
 
-                        m_pages.Clear();
+                        // The file's pages replace the local ones only when the server's results
+                        // are taken below.
+                        ObservableCollection<PageResults> pages = new ObservableCollection<PageResults>();
                         foreach (XElement contact in lesson.Elements("page"))
                         {
                             PageResults page = new PageResults();
@@ -860,12 +864,8 @@ namespace garteBex
                             page.time = Courses.GetAttribute(contact, "time");
                             page.page_number = Courses.GetAttribute(contact, "number");
 
-                            m_pages.Add(page);
+                            pages.Add(page);
                         }
-
-                        // The item's mistake total comes from the file's pages, whichever branch
-                        // runs next.
-                        courseItem.mistakesCount = mistakes.ToString();
 
                         // Here the server results are taken whenever local does not win, with no
                         // version check.
@@ -876,13 +876,21 @@ namespace garteBex
                         }
                         else
                         {
+                            m_pages = pages;
                             time = m_time;
                             scaled = m_scaled;
                             errorsCount = m_errorsCount;
+                            // The item's mistake total comes from the file's pages.
+                            mistakesCount = mistakes.ToString();
                             checksCount = m_checksCount;
                             resultsVersion = m_resultsVersion;
                             spentTime = m_spentTime;
 
+                            courseItem.checksCount = checksCount;
+                            courseItem.errorsCount = errorsCount;
+                            courseItem.mistakesCount = mistakesCount;
+                            courseItem.score = scaled;
+                            courseItem.spentTime = spentTime;
                             await Save(courseItem);
                         }
                     }

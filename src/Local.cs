@@ -67,6 +67,8 @@ namespace garteBex
       try
       {
         ResourceManager rmx = new ResourceManager(@"garteBex.Properties.Strings." + CultureInfo.CurrentCulture.TwoLetterISOLanguageName + ".Resources", Assembly.GetExecutingAssembly());
+        // The constructor finds nothing yet: a language with no resource set throws here.
+        rmx.GetString("GlobalClose");
         return CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
       }
       catch

@@ -1,5 +1,6 @@
 using System;
 using System.ComponentModel;
+using System.Linq;
 using System.Net.Http;
 using System.Threading.Tasks;
 using System.Windows;
@@ -82,7 +83,10 @@ namespace garteBex
                 else query = par.Query;
 
                 String host = par.Host;
-                ServerInfo server = ServersList.CreateServer("https://"+host + "/", host);
+                // Only a server already on the list is switched to; a link to any other host ends
+                // here and the login page opens for the current server.
+                ServerInfo server = ServersList.servers.FirstOrDefault(s => Uri.TryCreate(s.serverAddress, UriKind.Absolute, out Uri u) && u.Host == host);
+                if (server == null) throw new UriFormatException("Unknown server: " + host);
                 Login.ServerSelect_Prinono.SetServer(server);
 
                 deepLinkPath = par.AbsolutePath;
@@ -92,7 +96,7 @@ namespace garteBex
                     int offset = query.IndexOf("token=");
                     if (offset >= 0)
                     {
-                        string token = query.Substring(offset + 6);
+                        string token = query.Substring(offset + 6).Split('&')[0];
                         if (await JWT.LoginByToken(token))
                         {
                             deepLinkActivation = true;
@@ -469,6 +473,7 @@ namespace garteBex
 
             m_MainPage.WaitDialogProgress.IsIndeterminate = !progress;
 
+            if (m_MainPage.waitDialogBrakButton != null) m_MainPage.WaitDialogCancelButton.Click -= m_MainPage.waitDialogBrakButton;
             m_MainPage.waitDialogBrakButton = brakButton;
 
             if (brakButton!=null)

@@ -39,9 +39,10 @@ public class PageResults
             try
             {
                 // score is a fraction scaled to a percent and truncated toward zero, e.g. "0.857"
-                // gives 85. The invariant culture makes '.' the decimal separator whatever the
+                // gives 85; the product is first rounded to 9 places, so "0.57" (56.99999... in
+                // binary) gives 57. The invariant culture makes '.' the decimal separator whatever the
                 // user's locale. A null or unparsable score gives 0.
-                ret = (int)(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100.0);
+                ret = (int)Math.Round(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100.0, 9);
             }
             catch { }
             return ret.ToString();
@@ -55,7 +56,7 @@ public class PageResults
             try
             {
                 // Must stay the same calculation as Result so that the label matches the bar.
-                ret = (int)(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100.0);
+                ret = (int)Math.Round(double.Parse(score, System.Globalization.CultureInfo.InvariantCulture) * 100.0, 9);
             }
             catch { }
             return ret.ToString() + " %";

@@ -51,7 +51,7 @@ namespace garteBex
                     string[] lastparts = AppPrivateData.appPrivateData.PlayerVersion.Split('.');
                     if (lastparts.Length == 2)
                     {
-                        if (int.Parse(parts[0]) <= int.Parse(lastparts[0]) && int.Parse(parts[1]) <= int.Parse(lastparts[1]))
+                        if (int.Parse(parts[0]) < int.Parse(lastparts[0]) || (int.Parse(parts[0]) == int.Parse(lastparts[0]) && int.Parse(parts[1]) <= int.Parse(lastparts[1])))
                         {
                             needNewPlayer = false;
                         }

@@ -62,6 +62,9 @@ namespace garteBex
       }
       catch (Exception)
       {
+        // Not written: the password is kept as typed and the user is not recorded as current.
+        DecodePassword();
+        return;
       }
       AppPrivateData.appPrivateData.CurrentUserName = userProf.Name;
       AppPrivateData.SaveAppData();

@@ -42,14 +42,8 @@ namespace garteBex
             {
               // if it is a file:
               // Create containing directory:
-              try
-              {
-                Directory.CreateDirectory(Path.GetDirectoryName(fileDestinationPath));
-                entry.ExtractToFile(fileDestinationPath, overwrite: true);
-              }
-              catch
-              {
-              }
+              Directory.CreateDirectory(Path.GetDirectoryName(fileDestinationPath));
+              entry.ExtractToFile(fileDestinationPath, overwrite: true);
             }
 
             if (installhandler != null)
@@ -64,10 +58,11 @@ namespace garteBex
           fs.Close();
         }
       }
-      catch
+      finally
       {
+        // A failed unzip reaches the caller, which retries or reports it.
+        MainWindow.installInProgressCounter--;
       }
-      MainWindow.installInProgressCounter--;
     }
 
     public static bool FolderExists(string storageFolder, string subFolderName)

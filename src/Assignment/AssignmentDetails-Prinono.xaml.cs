@@ -488,7 +488,7 @@ namespace garteBex.Assignment
 
             // With single access, one attached file locks the attachment, so upload and delete are
             // hidden.
-            if(focusItem.singleAccess && focusItem.files.Count > 0)
+            if(focusItem.singleAccess && focusItem.files != null && focusItem.files.Count > 0)
             {
                 FileInfoUpload.Visibility = Visibility.Collapsed;
                 FileInfoDelete.Visibility = Visibility.Collapsed;

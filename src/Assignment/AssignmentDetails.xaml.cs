@@ -44,6 +44,7 @@ namespace garteBex.Assignment
                 MainInfoMessage.Text = Local.LK("SingleAccessMessage");
                 MainInfoMessage.Visibility = System.Windows.Visibility.Visible;
             }
+            else MainInfoMessage.Visibility = System.Windows.Visibility.Collapsed;
 
             DateTime dueDate = focusItem.dueDate;
             // DateTime.MinValue means no due date, so only a set date that has passed counts as
@@ -554,6 +555,8 @@ namespace garteBex.Assignment
 
         private void EssayText_TextChanged(object sender, System.Windows.Controls.TextChangedEventArgs e)
         {
+            // Init setting the saved text is no edit.
+            if (EssayInfoText.Text == focusItem.essayText) return;
             focusItem.essayText = EssayInfoText.Text;
             // Saving is allowed after an edit unless the state is submitted, completed or
             // archived.

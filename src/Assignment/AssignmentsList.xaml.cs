@@ -32,6 +32,8 @@ namespace garteBex.Assignment
             // Windows narrower than 700 get a 25 title font; others get 56.
             AssTitle.FontSize = (width < 700) ? 25 : 56;
             gridOrientation = isHorizontal ? Orientation.Horizontal : Orientation.Vertical;
+            if (PropertyChanged != null)
+                PropertyChanged(this, new PropertyChangedEventArgs("ItemsPanelOrientation"));
             // A window 800 wide gives a list 780 wide.
             mAssList.Width = width - 20;
         }

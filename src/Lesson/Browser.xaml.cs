@@ -340,12 +340,15 @@ namespace garteBex.Lesson
                 {
                     return false;
                 }
-                else
+                else if (request.Url.StartsWith("http:") || request.Url.StartsWith("https:"))
                 {
-                    browser.CloseBrowser(true);
+                    // Only a web address goes to the system's browser; the lesson stays open.
                     System.Diagnostics.Process.Start(request.Url);
                     return true;
                 }
+                // Any other scheme stays with Chromium, which hands an unknown protocol to
+                // OnProtocolExecution, and that refuses it.
+                return false;
             }
             else
             {
@@ -356,7 +359,6 @@ namespace garteBex.Lesson
                     path = path.Replace('/', '\\');
                     if (File.Exists(path))
                     {
-                        browser.CloseBrowser(true);
                         Helpers.OpenWithDefaultProgram(path);
                         return true;
                     }
@@ -600,13 +602,15 @@ namespace garteBex.Lesson
                                     mp3.Write(buffer, 0, read);
                                     read = reader.Read(buffer, 0, buffer.Length);
                                 }
-                                var conBytes = outStream.GetBuffer();
-                                string base64 = Convert.ToBase64String(conBytes);
-
-                                string message = "{\"type\":\"recording\",\"target\":\"" + recordID + "\",\"value\":\"data:audio/mp3; base64,"+base64+"\"}";
-
-                                WebBrowserExtensions.ExecuteScriptAsync(courseView, "pridaZaMessage", message);
                             }
+                            // The writer is closed first, so its last frames are in; ToArray
+                            // takes only the bytes written.
+                            var conBytes = outStream.ToArray();
+                            string base64 = Convert.ToBase64String(conBytes);
+
+                            string message = "{\"type\":\"recording\",\"target\":\"" + recordID + "\",\"value\":\"data:audio/mp3; base64,"+base64+"\"}";
+
+                            WebBrowserExtensions.ExecuteScriptAsync(courseView, "pridaZaMessage", message);
                         }
                     }
                     catch (Exception)
@@ -790,6 +794,8 @@ namespace garteBex.Lesson
             }
             catch
             {
+                // A save that failed is not waited for.
+                Browser.waitForSaveState = false;
             }
 
             IResourceRequestHandler handlerProc = null;

@@ -123,6 +123,9 @@ namespace garteBex.Lesson {
 					ResultsBlock1.Visibility = System.Windows.Visibility.Collapsed;
 				}
 				ResultsBlock2.Visibility = System.Windows.Visibility.Visible;
+			} else {
+				// No saved results: nothing of an earlier item or of deleted results stays shown.
+				ResultsBlock1.Visibility = ResultsBlock2.Visibility = delButton.Visibility = Visibility.Collapsed;
 			}
 		}
 
@@ -137,7 +140,7 @@ namespace garteBex.Lesson {
 				DateTimeFormatInfo.CurrentInfo) : "";
 
 			mDescr.NavigateToString(@"<html>
-                            <head><style>font-size: 11pt; font-family: 'Calibri',sans-serif;</style></head>
+                            <head><style>body { font-size: 11pt; font-family: 'Calibri',sans-serif; }</style></head>
                             <META http-equiv=Content-Type content='text/html;charset=utf-8'>
                                 <body>" + focusItem.description + "</body></html>");
 			mDescrBlock.Visibility = focusItem.description.Length > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -322,7 +325,7 @@ namespace garteBex.Lesson {
 						string tmpPath = focusItem.id + Path.GetExtension(focusItem.title);
 						File.Delete(Path.GetFullPath(Path.Combine(App.appDataFolder, tmpPath)));
 						focusItem.indexUrl = "";
-					} catch { }
+					} catch { return; }
 				} else {
 					ProgressBar prog = MainWindow.ShowWaitDialog(Local.LK("DeleteResourceWaitDialog"), false);
 					await Courses.DeleteLesson(focusItem, prog);
@@ -347,6 +350,7 @@ namespace garteBex.Lesson {
 				await Courses.DeleteResults(focusItem);
 				Init();
 				AppPageContent parentView = focusItem.GetParentView();
+				if (parentView == null) return;
 				object o = System.Windows.LogicalTreeHelper.FindLogicalNode(parentView.GetPage(), "progr" + focusItem.id);
 				Border bor = o as Border;
 				if (bor != null) {

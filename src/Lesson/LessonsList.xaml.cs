@@ -63,7 +63,7 @@ namespace garteBex.Lesson
                 if (focusItem.Description.Length > 0)
                 {
                     mDescr.NavigateToString("<html>\r\n" +
-                                            "                            <head><style>font-size: 11pt; font-family: 'Calibri',sans-serif;</style></head>\r\n" +
+                                            "                            <head><style>body { font-size: 11pt; font-family: 'Calibri',sans-serif; }</style></head>\r\n" +
                                             "                            <META http-equiv=Content-Type content='text/html;charset=utf-8'>\r\n" +
                                             "                                <body>"+focusItem.Description+"</body></html>");
                 }

@@ -43,8 +43,8 @@ namespace garteBex.Lesson
             // The loading bar is hidden before the date check, so it also disappears for items
             // without results.
             UpdateProgress.Visibility = Visibility.Collapsed;  
-            // DateTime.MinValue means the item has no saved results. The result blocks then keep
-            // their earlier visibility, which is collapsed in the XAML at first.
+            // DateTime.MinValue means the item has no saved results. The result blocks and the
+            // delete button are then hidden.
             if (focusItem.modifiedDate != DateTime.MinValue)
             {
                 pagesRes.Visibility = lessonState.m_pages.Count > 0 ? Visibility.Visible : Visibility.Collapsed;
@@ -170,6 +170,10 @@ namespace garteBex.Lesson
                 // The summary grid is hidden for mTalent, while the per-page list is still shown.
                 ResultsBlock1.Visibility = App.pridaZaVersion == pridaZaVersion.mTalent ? Visibility.Collapsed : Visibility.Visible;
                 ResultsBlock2.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                ResultsBlock1.Visibility = ResultsBlock2.Visibility = delButton.Visibility = Visibility.Collapsed;
             }
         }
 
@@ -416,7 +420,7 @@ namespace garteBex.Lesson
                         // and hides run. This line is reached only if File.Delete did not throw.
                         focusItem.indexUrl = "";
                     }
-                    catch { }
+                    catch { return false; }
                 }
                 else
                 {
@@ -424,8 +428,7 @@ namespace garteBex.Lesson
                     await Courses.DeleteLesson(focusItem, prog);
                     MainWindow.HideWaitDialog();
                 }
-                // The method returns true whenever the user confirmed, even if deleting the file
-                // threw.
+                // The method returns true when the user confirmed and the file, if any, was deleted.
                 return true;
             }
             return false;
@@ -458,6 +461,7 @@ namespace garteBex.Lesson
                 await Courses.DeleteResults(focusItem);
                 Init();
                 AppPageContent parentView = focusItem.GetParentView();
+                if (parentView == null) return;
                 var elem = LogicalTreeHelper.FindLogicalNode(parentView.GetPage(), "progr" + focusItem.id);
                 Border bor = (elem as Border);
                 if (bor != null)

@@ -186,26 +186,32 @@ namespace garteBex.Login
                                 if (MessageBox.Show(Local.LK("LoginNewVersionMessage"), Local.LK("LoginNewVersionCaption"), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                                 {
                                     ProgressBar prog = MainWindow.ShowWaitDialog(Local.LK("LoginNewVersionProgress"),true,BreakInstall,Local.LK("LessonsListInstallAllBreakButton"));
-                                    prog.Maximum = 100;
-                                    InstallNewVersion newVer = new InstallNewVersion(prog);
-
-                                    String exeName = "pridaZa.exe";
-
-                                    string serverRoot = "https://www.publisher.example/media/";
-
-                                    int rad = await Downloader.DownloadWithProgress(serverRoot + exeName, exeName, newVer, 80000000, true);
-                                    if (rad > 0)
+                                    try
                                     {
-                                        string filepath = System.IO.Path.Combine(App.appDataFolder, exeName);
-                                        string ppath = System.IO.Path.GetFullPath(filepath);
+                                        prog.Maximum = 100;
+                                        InstallNewVersion newVer = new InstallNewVersion(prog);
 
-                                        if(Helpers.OpenWithDefaultProgram(ppath))
+                                        String exeName = "pridaZa.exe";
+
+                                        string serverRoot = "https://www.publisher.example/media/";
+
+                                        int rad = await Downloader.DownloadWithProgress(serverRoot + exeName, exeName, newVer, 80000000, true);
+                                        if (rad > 0)
                                         {
-                                            await Task.Delay(4000);
-                                            App.Current.Shutdown();
+                                            string filepath = System.IO.Path.Combine(App.appDataFolder, exeName);
+                                            string ppath = System.IO.Path.GetFullPath(filepath);
+
+                                            if(Helpers.OpenWithDefaultProgram(ppath))
+                                            {
+                                                await Task.Delay(4000);
+                                                App.Current.Shutdown();
+                                            }
                                         }
                                     }
-                                    MainWindow.HideWaitDialog();
+                                    finally
+                                    {
+                                        MainWindow.HideWaitDialog();
+                                    }
                                 }
                             }
                         }
@@ -260,6 +266,7 @@ namespace garteBex.Login
             catch
             {
                 Info.Text = Local.LK("LoginPageLoginBreakConn");
+                Progress.Visibility = Visibility.Collapsed;
                 LoginButton.IsEnabled = true;
                 ServerButton.IsEnabled = true;
                 RegisterButton.IsEnabled = true;
@@ -407,10 +414,14 @@ namespace garteBex.Login
                 {
                     string pth = System.IO.Path.Combine(System.IO.Path.GetFullPath(System.IO.Path.Combine(App.appDataFolder, logoFolderName)), "logo350x170.png");
                     blah.BeginInit();
-                    blah.CacheOption = BitmapCacheOption.None;
-                    FileStream stream = File.OpenRead(pth);
-                    blah.StreamSource = stream;
-                    blah.EndInit();
+                    // Read whole at EndInit, so the file is closed and a later logo download can
+                    // replace it.
+                    blah.CacheOption = BitmapCacheOption.OnLoad;
+                    using (FileStream stream = File.OpenRead(pth))
+                    {
+                        blah.StreamSource = stream;
+                        blah.EndInit();
+                    }
                 }
                 else
                 {
@@ -493,6 +504,7 @@ namespace garteBex.Login
             if (logText.IndexOf(PlayerChecker.instalErrorMsg) > 0)
                 logText +=await PlayerChecker.CheckPlayer("https://curriculum-server.example/api/", this);  // ponowna proba z serwera zapasowego, np. gdy wylaczony serwer glowny
             logText += "-t3=" + (DateTime.Now - mt).TotalSeconds.ToString("N2") + "s.";
+            mt = DateTime.Now;
             
             #endregion
 
@@ -641,7 +653,6 @@ namespace garteBex.Login
             PasswordEdit.IsEnabled=true;
             RememberMe.IsEnabled = true;
 
-            mt=DateTime.Now;
             logText += "-t4=" + (DateTime.Now - mt).TotalSeconds.ToString("N2") + "s.";
 
             Analitycs.PostAnalitycs("login", logText + ". TotalLoginTime:" + (DateTime.Now - logintime).TotalSeconds.ToString("N2") + "s.");

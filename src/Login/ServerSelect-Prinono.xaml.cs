@@ -61,12 +61,14 @@ namespace garteBex.Login
                 string pictureFolder = System.IO.Path.GetFullPath(System.IO.Path.Combine(App.appDataFolder, serverIDAndFolder));
                 string picturePath = System.IO.Path.Combine(pictureFolder, "logo350x170.png");
                 new_picture.BeginInit();
-                // With no caching, the image reads from the stream when needed, so the stream must
-                // stay open while the image is shown.
-                new_picture.CacheOption = BitmapCacheOption.None;
-                FileStream fs = File.OpenRead(picturePath);
-                new_picture.StreamSource = fs;
-                new_picture.EndInit();
+                // Read whole at EndInit, so the stream is closed and the logo file stays free for
+                // a later download.
+                new_picture.CacheOption = BitmapCacheOption.OnLoad;
+                using (FileStream fs = File.OpenRead(picturePath))
+                {
+                    new_picture.StreamSource = fs;
+                    new_picture.EndInit();
+                }
             }
             else
             {

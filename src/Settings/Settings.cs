@@ -34,11 +34,12 @@ namespace garteBex.Settings
             Localization.SelectedValuePath = "Tag";
             lan = AppPrivateData.appPrivateData.CurLanguage;
             // The stored default name means no explicit choice, so follow the OS language, falling
-            // back to English for codes not tested below.
+            // back to English for codes not tested below. Serbian's entry is tagged "sr_cyrl".
             if (AppPrivateData.appPrivateData.CurLanguage == Local.DefaultLangName)
             {
                 lan = System.Globalization.CultureInfo.CurrentCulture.TwoLetterISOLanguageName;
-                if (lan != "en" && lan != "fr" && lan != "es" && lan != "pl" && lan != "cs" && lan != "sr" && lan != "no") lan = "en";
+                if (lan != "en" && lan != "de" && lan != "fr" && lan != "es" && lan != "pl" && lan != "cs" && lan != "sr" && lan != "no") lan = "en";
+                if (lan == "sr") lan = "sr_cyrl";
             }
             // Setting this raises Localization_SelectionChanged, so the chosen language goes
             // through SetLanguage during construction.
@@ -129,9 +130,18 @@ namespace garteBex.Settings
             StorageValue.Text = Local.LK("StorageValue");
             // Yields so the label is drawn before the scan begins.
             await Task.Delay(3);
-            DirectoryInfo info = new DirectoryInfo(App.appDataFolder);
-            long size = await DirectorySize(info, true);
-            StorageValue.Text = Local.LK("StorageValue") + " " + Helpers.FormatFileSize(size);
+            // A file or folder that vanishes or is locked during the scan leaves the label without
+            // a size; the next OnShow scans again.
+            try
+            {
+                DirectoryInfo info = new DirectoryInfo(App.appDataFolder);
+                long size = await DirectorySize(info, true);
+                StorageValue.Text = Local.LK("StorageValue") + " " + Helpers.FormatFileSize(size);
+            }
+            catch
+            {
+                StorageValue.Text = Local.LK("StorageValue");
+            }
             inProgress = false;
         }
 

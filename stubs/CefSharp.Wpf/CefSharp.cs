@@ -78,7 +78,6 @@ namespace CefSharp
 
     public interface IBrowser
     {
-        void CloseBrowser(bool forceClose);
     }
 
     public interface IFrame

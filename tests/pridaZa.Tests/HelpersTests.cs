@@ -27,6 +27,13 @@ namespace garteBex.Tests
         }
 
         [Fact]
+        public void FormatMediaTime_ShowsMinutesOfTheHourAfterHours()
+        {
+            Assert.Equal("01:02:03", Helpers.FormatMediaTime(TimeSpan.FromSeconds(3723)));
+            Assert.Equal("62:03.45", Helpers.FormatMediaTime(new TimeSpan(0, 1, 2, 3, 450), true));
+        }
+
+        [Fact]
         public void FormatFileSize_GivesDecimalMegabytes()
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
