@@ -302,7 +302,8 @@ namespace garteBex
                 }
                 if (((int)ts.TotalMinutes > 0) | fulltime)
                 {
-                    // Below the hours printed above only the minutes of the hour are left.
+                    // The hours printed above leave only the minutes of the hour; with ms there are no
+                    // hours and all minutes are shown.
                     int minutes = ms ? (int)ts.TotalMinutes : ts.Minutes;
                     s += (shortt | minutes >= 10 ? minutes.ToString() : "0" + minutes.ToString()) + ":";
                 }
