@@ -26,14 +26,14 @@ namespace garteBex.About
         }
         public void OnShow()
         {
-            Title.Text = Local.LK("AboutHeader");
-            ContactText.Text = Local.LK("AboutText");
-            ContactButton.Content = Local.LK("AboutButton");
+            PageTitle.Text = Local.LK("AboutHeader");
+            AboutText.Text = Local.LK("AboutText");
+            AboutButton.Content = Local.LK("AboutButton");
 
             // A missing key or non-Style value gives null, leaving the button's default look.
-            ContactButton.Style = Resources["mButtonDarkBlue"] as Style;
+            AboutButton.Style = Resources["mButtonDarkBlue"] as Style;
         }
-        public async Task OnClose(bool cloaseapp)
+        public async Task OnClose(bool closeApp)
         {
 
         }
@@ -46,7 +46,7 @@ namespace garteBex.About
         {
         }
 
-        private void SearchButton_Click(object sender, RoutedEventArgs e)
+        private void AboutButton_Click(object sender, RoutedEventArgs e)
         {
             string st= "https://publisher.example/public/terms-of-use";
             // On .NET Framework this goes through the shell, so the default browser opens the

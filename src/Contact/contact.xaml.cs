@@ -20,7 +20,7 @@ namespace garteBex.Contact
 
         public void OnShow()
         {
-            Title.Text = Local.LK("ContactHeader");
+            PageTitle.Text = Local.LK("ContactHeader");
             ContactText.Text = Local.LK("ContactText");
             ContactButton.Content = Local.LK("ContactButton");
             // The indexer searches only this page's own resources; a missing key gives a null
@@ -28,7 +28,7 @@ namespace garteBex.Contact
             ContactButton.Style = Resources["mButtonDarkBlue"] as Style;
         }
 
-        public async Task OnClose(bool cloaseapp) { }
+        public async Task OnClose(bool closeApp) { }
 
         public Page GetPage()
 		{
@@ -38,7 +38,7 @@ namespace garteBex.Contact
 		public void OnKeyDown(Key key)
         {}
 
-        void SearchButton_Click(object sender, RoutedEventArgs e)
+        void ContactButton_Click(object sender, RoutedEventArgs e)
 		{
             string target = "https://support.example/public/contact-us";
             // On .NET Framework a URL goes through the shell, which opens the default browser.

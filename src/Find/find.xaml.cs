@@ -31,7 +31,7 @@ namespace garteBex.Find
             SearchButton.Content = Helpers.CreateIconButtonContent("appbar.page.search.png", Local.LK("FindButton"), false, false);
         }
 
-        public async Task OnClose(bool cloaseapp) { }
+        public async Task OnClose(bool closeApp) { }
 
 		public Page GetPage()
 		{

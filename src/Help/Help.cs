@@ -39,7 +39,7 @@ namespace garteBex.Help
 
         public void OnShow()
         {
-            Title.Text = Local.LK("HelpHeader");
+            PageTitle.Text = Local.LK("HelpHeader");
 
             // Re-run on every show; the builder clears old runs first so text is not appended
             // twice.
@@ -102,7 +102,7 @@ namespace garteBex.Help
         }
 
 
-        public async Task OnClose(bool cloaseapp)
+        public async Task OnClose(bool closeApp)
         {
         }
 

@@ -92,7 +92,7 @@ namespace garteBex.Login
             // select.
             UpdateLogo(server1);
 
-            Title.Text = Local.LK("FirstStart-Lycee-Title");
+            PageTitle.Text = Local.LK("FirstStart-Lycee-Title");
 
             PrimaryButtonDescription.Text = Local.LK("FirstStart-Lycee-PrimaryButtonDescription");
             PrimaryButton.Content = Local.LK("FirstStart-Lycee-PrimaryButton");

@@ -87,7 +87,7 @@ namespace garteBex.Settings
             // Raises Server_SelectionChanged, which does nothing because the tag equals the
             // current server.
             ServerCombo.SelectedValue = App.currentServerID;
-            Title.Text = Local.LK("SettingsHeader");
+            PageTitle.Text = Local.LK("SettingsHeader");
 
             StorageTitle.Text = Local.LK("StorageTitle");
             GetFolderSize();
@@ -177,7 +177,7 @@ namespace garteBex.Settings
             return totalSize;
         }
 
-        public async Task OnClose(bool cloaseapp)
+        public async Task OnClose(bool closeApp)
         {
         }
 
