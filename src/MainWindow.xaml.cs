@@ -123,17 +123,17 @@ namespace garteBex
         {
             if (AppPrivateData.appPrivateData.CurrentUserName == "Unknown")
             {
-                int sever_nb = 0;
+                int preferredServers = 0;
 
                 for (int i = 0; i < ServersList.servers.Count; i++)
                 {
                     if (ServersList.servers[i].isPrefered)
                     {
-                        sever_nb++;
+                        preferredServers++;
                     }
                 }
 
-                if (sever_nb > 1) SetPage(Login.FirstStart.m_FirstStart);
+                if (preferredServers > 1) SetPage(Login.FirstStart.m_FirstStart);
                 else SetPage(Login.Login.m_Login);
             }
             else
@@ -149,7 +149,7 @@ namespace garteBex
                 downloadCounter += value;
                 if (downloadCounter < 0) downloadCounter = 0;
                 m_MainPage.DownloadStatusBlock.Opacity = downloadCounter > 0 ? 0.7 : 0.1;
-                m_MainPage.DownloadStatusProgress.Value = (double)downloadCounter / (double)Courses.maxDownloadThread * 100;
+                m_MainPage.DownloadStatusProgress.Value = (double)downloadCounter / Courses.maxDownloadThread * 100;
                 await Task.Delay(2);
             });
         }
@@ -332,7 +332,7 @@ namespace garteBex
 
                     await SetPage(tmp);
                 }
-                m_MainPage.AppBarBackEnable(m_MainPage.history.Count > 1 ? true : false);
+                m_MainPage.AppBarBackEnable(m_MainPage.history.Count > 1);
             }
             catch
             {
@@ -379,19 +379,19 @@ namespace garteBex
 
         private void AppBarNormalView_Click(object sender, RoutedEventArgs e)
         {
-            App.currentViewMode = 0;
+            App.currentViewMode = App.VIEW_MODE_NORMAL;
             Lesson.Browser.m_Browser.Reload();
         }
 
         private void AppBarDoubleView1_Click(object sender, RoutedEventArgs e)
         {
-            App.currentViewMode = 1;
+            App.currentViewMode = App.VIEW_MODE_DOUBLE1;
             Lesson.Browser.m_Browser.Reload();
         }
 
         private void AppBarDoubleView2_Click(object sender, RoutedEventArgs e)
         {
-            App.currentViewMode = 2;
+            App.currentViewMode = App.VIEW_MODE_DOUBLE2;
             Lesson.Browser.m_Browser.Reload();
         }
 
@@ -464,8 +464,8 @@ namespace garteBex
             }
         }
 
-        RoutedEventHandler waitDialogBrakButton = null;
-        public static ProgressBar ShowWaitDialog(string title, bool progress=false, RoutedEventHandler brakButton = null, string buttonTitle = null, string buttonStyle=null)
+        RoutedEventHandler waitDialogBreakButton = null;
+        public static ProgressBar ShowWaitDialog(string title, bool progress=false, RoutedEventHandler breakButton = null, string buttonTitle = null, string buttonStyle=null)
         {
             m_MainPage.WaitDialogTitle.Text = title;
             m_MainPage.WaitDialogDescription.Text = Local.LK("WaitDialogDescription");
@@ -473,19 +473,19 @@ namespace garteBex
 
             m_MainPage.WaitDialogProgress.IsIndeterminate = !progress;
 
-            if (m_MainPage.waitDialogBrakButton != null) m_MainPage.WaitDialogCancelButton.Click -= m_MainPage.waitDialogBrakButton;
-            m_MainPage.waitDialogBrakButton = brakButton;
+            if (m_MainPage.waitDialogBreakButton != null) m_MainPage.WaitDialogCancelButton.Click -= m_MainPage.waitDialogBreakButton;
+            m_MainPage.waitDialogBreakButton = breakButton;
 
-            if (brakButton!=null)
+            if (breakButton!=null)
             {
                 m_MainPage.WaitDialogCancelButton.Content = buttonTitle;
-                m_MainPage.WaitDialogCancelButton.Click += brakButton;
+                m_MainPage.WaitDialogCancelButton.Click += breakButton;
             }
 
             if (buttonStyle != null) m_MainPage.WaitDialogCancelButton.Style = m_MainPage.Resources[buttonStyle] as Style;
             else m_MainPage.WaitDialogCancelButton.Style = m_MainPage.Resources["mButtonGrey"] as Style;
 
-            m_MainPage.WaitDialogCancelButton.Visibility = (brakButton != null) ? Visibility.Visible : Visibility.Collapsed;
+            m_MainPage.WaitDialogCancelButton.Visibility = (breakButton != null) ? Visibility.Visible : Visibility.Collapsed;
 
             return m_MainPage.WaitDialogProgress;
         }
@@ -493,7 +493,7 @@ namespace garteBex
         public static void HideWaitDialog()
         {
             m_MainPage.WaitDialog.Visibility = Visibility.Hidden;
-            if(m_MainPage.waitDialogBrakButton!=null) m_MainPage.WaitDialogCancelButton.Click -= m_MainPage.waitDialogBrakButton;
+            if(m_MainPage.waitDialogBreakButton!=null) m_MainPage.WaitDialogCancelButton.Click -= m_MainPage.waitDialogBreakButton;
         }
 
         public static void UpdateToolbar()

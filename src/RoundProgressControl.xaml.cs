@@ -19,17 +19,17 @@ namespace garteBex
         public void UpdateBar(double Value, bool showPlay)
         {
             if (Value > 100) Value = 100;
-            ProgressTest.Foreground = new SolidColorBrush(ItemInfo.prinono_ForegroundColor);
+            ProgressText.Foreground = new SolidColorBrush(ItemInfo.prinono_ForegroundColor);
 
             if (mShowText)
             {
-                ProgressTest.Text = (Math.Round(Value)).ToString() + "%";
-                ProgressTest.FontSize = mSize / 3.3;
-                ProgressTest.Margin = new Thickness(0 - mThickness * 0.86, 0 - mThickness, 0, 0);
+                ProgressText.Text = (Math.Round(Value)).ToString() + "%";
+                ProgressText.FontSize = mSize / 3.3;
+                ProgressText.Margin = new Thickness(0 - mThickness * 0.86, 0 - mThickness, 0, 0);
             }
             else
             {
-                ProgressTest.Visibility = System.Windows.Visibility.Hidden;
+                ProgressText.Visibility = System.Windows.Visibility.Hidden;
             }
 
             Value *= 0.01;

@@ -36,8 +36,8 @@ namespace garteBex
     {
       foreground = mforeground;
       clickHandler = click;
-      AppBarMyToolsText.Text = text;
-      AppBarMyToolsText.Foreground = new SolidColorBrush(mforeground);
+      AppBarButtonText.Text = text;
+      AppBarButtonText.Foreground = new SolidColorBrush(mforeground);
 
       IconNormal.Source = LoadImage(icon + "-black");
       IconSelected.Source = LoadImage(icon + "-blue");
@@ -65,18 +65,18 @@ namespace garteBex
         IconNormal.Visibility = !enabled ? Visibility.Collapsed : Visibility.Visible;
         IconSelected.Visibility = !enabled ? Visibility.Collapsed : Visibility.Visible;
         IconDisabled.Visibility = !enabled ? Visibility.Visible : Visibility.Collapsed;
-        AppBarMyToolsText.Foreground = new SolidColorBrush(disabledForeground);
+        AppBarButtonText.Foreground = new SolidColorBrush(disabledForeground);
       }
       else
       {
         IconNormal.Visibility = selected ? Visibility.Collapsed : Visibility.Visible;
         IconSelected.Visibility = selected ? Visibility.Visible : Visibility.Collapsed;
         IconDisabled.Visibility = Visibility.Hidden;
-        AppBarMyToolsText.Foreground = selected ? new SolidColorBrush(SelectedForeground) : new SolidColorBrush(foreground);
+        AppBarButtonText.Foreground = selected ? new SolidColorBrush(SelectedForeground) : new SolidColorBrush(foreground);
       }
     }
 
-    private void AppBarMyTools_Click(object sender, RoutedEventArgs e)
+    private void AppBarButton_Click(object sender, RoutedEventArgs e)
     {
       if (enabled)
         clickHandler(sender, e);

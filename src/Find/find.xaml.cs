@@ -59,13 +59,13 @@ namespace garteBex.Find
             ItemInfo itemInfo = (ItemInfo)button.DataContext;
             if (itemInfo != null)
             {
-                // Types 1, 3 and 4 open in the lesson list and type 5 in the assignment list; any
-                // other type is ignored.
-                if (itemInfo.type == 3 || itemInfo.type == 4 || itemInfo.type == 1)
+                // Lessons, e-books and courses open in the lesson list and assignments in the
+                // assignment list; any other type is ignored.
+                if (itemInfo.type == ItemType.lesson || itemInfo.type == ItemType.ebook || itemInfo.type == ItemType.course)
                 {
                     Lesson.LessonsList.SetPage(itemInfo);
                 }
-                else if (itemInfo.type == 5)
+                else if (itemInfo.type == ItemType.assignment)
                 {
                     Assignment.AssignmentsList.SetPage(itemInfo);
                 }

@@ -22,7 +22,7 @@ namespace garteBex.Login
             addServer.Content = Helpers.CreateIconButtonContent("appbar.check.png", Local.LK("SettingsServerAddServerAddButton"));
         }
 
-        private void SelButton_Click(object sender, RoutedEventArgs e)
+        private void AddServer_Click(object sender, RoutedEventArgs e)
         {
             // The button's enabled rule only checks lengths, so the address is parsed again here.
             if (serverName.Text.Length > 0 && Helpers.TryGetUri(serverAddres.Text, out Uri uri))

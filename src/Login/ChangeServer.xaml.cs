@@ -6,7 +6,6 @@ namespace garteBex.Login
 {
     public partial class ChangeServer : Window
     {
-        public object op { get; private set; }
         /// <summary>
         /// Result for the caller; null when closed without pressing Select.
         /// </summary>

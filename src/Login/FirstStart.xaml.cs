@@ -35,7 +35,7 @@ namespace garteBex.Login
             {
                 for (int i = 0; i < ServersList.servers.Count; i++)
                 {
-                    if (allServers || ServersList.servers[i].isPrefered || allServers)
+                    if (allServers || ServersList.servers[i].isPrefered)
                     {
                         ComboBoxItem item = new ComboBoxItem();
                         // A malformed address throws here. The catch below then leaves the list

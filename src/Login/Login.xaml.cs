@@ -171,7 +171,7 @@ namespace garteBex.Login
                         string[] curVerTab = curVer.Split('.');
                         if (curVerTab.Count() == 4)
                         {
-                            bool rm = false;
+                            bool newerVersion = false;
                             if( int.Parse(verTab[0]) > int.Parse(curVerTab[0]) || 
                                 ( int.Parse(verTab[0]) == int.Parse(curVerTab[0]) && 
                                   int.Parse(verTab[1]) > int.Parse(curVerTab[1]) 
@@ -180,8 +180,8 @@ namespace garteBex.Login
                                      int.Parse(verTab[1]) == int.Parse(curVerTab[1]) && 
                                      int.Parse(verTab[2]) > int.Parse(curVerTab[2])
                                     )
-                              ) rm = true;
-                            if(rm)
+                              ) newerVersion = true;
+                            if(newerVersion)
                             {
                                 if (MessageBox.Show(Local.LK("LoginNewVersionMessage"), Local.LK("LoginNewVersionCaption"), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
                                 {
@@ -409,27 +409,27 @@ namespace garteBex.Login
             {
                 String logoFolderName = App.currentServerID + "_logo";
 
-                BitmapImage blah = new BitmapImage();
+                BitmapImage logo = new BitmapImage();
                 if (ZipHelper.FolderExists(App.appDataFolder, logoFolderName))
                 {
                     string pth = System.IO.Path.Combine(System.IO.Path.GetFullPath(System.IO.Path.Combine(App.appDataFolder, logoFolderName)), "logo350x170.png");
-                    blah.BeginInit();
+                    logo.BeginInit();
                     // Read whole at EndInit, so the file is closed and a later logo download can
                     // replace it.
-                    blah.CacheOption = BitmapCacheOption.OnLoad;
+                    logo.CacheOption = BitmapCacheOption.OnLoad;
                     using (FileStream stream = File.OpenRead(pth))
                     {
-                        blah.StreamSource = stream;
-                        blah.EndInit();
+                        logo.StreamSource = stream;
+                        logo.EndInit();
                     }
                 }
                 else
                 {
-                    blah.BeginInit();
-                    blah.UriSource = new Uri("pack://application:,,,/Assets/logo620x300.png");
-                    blah.EndInit();
+                    logo.BeginInit();
+                    logo.UriSource = new Uri("pack://application:,,,/Assets/logo620x300.png");
+                    logo.EndInit();
                 }
-                mImage.Source = blah;
+                mImage.Source = logo;
             }
             catch { }
         }

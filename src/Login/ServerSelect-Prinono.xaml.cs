@@ -18,8 +18,8 @@ namespace garteBex.Login
     public partial class ServerSelect_Prinono : System.Windows.Controls.Page, AppPageContent
     {
         /// <summary>
-        /// These are filled by every constructor call, and the static m_FirstStart instance fills
-        /// them when the type is initialized.
+        /// These are filled by every constructor call, and the static m_ServerSelect_Prinono
+        /// instance fills them when the type is initialized.
         /// </summary>
         public static ServerInfo server0;
         public static ServerInfo server1;
@@ -120,7 +120,7 @@ namespace garteBex.Login
         }
 
 
-        public static ServerSelect_Prinono m_FirstStart = new ServerSelect_Prinono();
+        public static ServerSelect_Prinono m_ServerSelect_Prinono = new ServerSelect_Prinono();
         private void PrimaryButton_Click(object sender, RoutedEventArgs e)
         {
             SetServer(server0);

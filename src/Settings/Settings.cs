@@ -101,7 +101,6 @@ namespace garteBex.Settings
             AboutPlayerVersionTitle.Text = Local.LK("SettingsAboutPlayerVersionTitle");
             AboutPlayerVersion.Text = Local.LK("SettingsAboutPlayerVersionNotInstalled");
 
-            string lan = Local.GetDefaultLang();
             LocalizationValueTitle.Text = Local.LK("SettingsLocalizationValueTitle");
             try
             {
