@@ -188,13 +188,13 @@ namespace garteBex.Lesson
         {
             try
             {
-                MainWindow.m_MainPage.AppBarNormalViewEnable((App.currentViewMode == 0 ? false : true));
-                MainWindow.m_MainPage.AppBarDoubleView1Enable((App.currentViewMode == 1 ? false : true));
-                MainWindow.m_MainPage.AppBarDoubleView2Enable((App.currentViewMode == 2 ? false : true));
+                MainWindow.m_MainPage.AppBarNormalViewEnable(App.currentViewMode != App.VIEW_MODE_NORMAL);
+                MainWindow.m_MainPage.AppBarDoubleView1Enable(App.currentViewMode != App.VIEW_MODE_DOUBLE1);
+                MainWindow.m_MainPage.AppBarDoubleView2Enable(App.currentViewMode != App.VIEW_MODE_DOUBLE2);
 
                 string id;
                 string statefile;
-                if (focusItem.type == 5)      //Assignment
+                if (focusItem.type == ItemType.assignment)
                 {
                     id = ItemInfo.GetLessonFolder(focusItem.lessonId);
                     statefile = ItemInfo.GetAssStateFileNameWithoutFolder();
@@ -242,9 +242,9 @@ namespace garteBex.Lesson
                     html += "&extratxt=" + Local.LK("BrowserExtraRes");
                 }
 
-                bool isOverDue = (focusItem.dueDate != DateTime.MinValue && focusItem.dueDate < DateTime.Now ? true : false);
+                bool isOverDue = focusItem.dueDate != DateTime.MinValue && focusItem.dueDate < DateTime.Now;
 
-                if ((focusItem.type == 5 && (focusItem.stateCode == ItemInfo.ASS_STATE.SUBMITTED || focusItem.stateCode == ItemInfo.ASS_STATE.COMPLETED
+                if ((focusItem.type == ItemType.assignment && (focusItem.stateCode == ItemInfo.ASS_STATE.SUBMITTED || focusItem.stateCode == ItemInfo.ASS_STATE.COMPLETED
                     || focusItem.stateCode == ItemInfo.ASS_STATE.ARCHIVED)) || isOverDue
                     || (focusItem.singleAccess && focusItem.stateCode != ItemInfo.ASS_STATE.NOT_STARTED))
                 {
@@ -575,7 +575,7 @@ namespace garteBex.Lesson
         }
 
 
-        public void ConvertToWMA()
+        public void ConvertToMP3()
         {
             try
             {
@@ -589,7 +589,6 @@ namespace garteBex.Lesson
 
                     try
                     {
-                        var WMFormat = new WaveFormat(reader.WaveFormat.SampleRate, reader.WaveFormat.BitsPerSample, reader.WaveFormat.Channels);
                         using (var outStream = new MemoryStream())
                         {
                             using (LameMP3FileWriter mp3 = new LameMP3FileWriter(outStream, reader.WaveFormat, 8))
@@ -650,7 +649,7 @@ namespace garteBex.Lesson
                 captureDevice?.StopRecording();
 
                 Cleanup();
-                ConvertToWMA();
+                ConvertToMP3();
 
                 writerStream.Dispose();
                 writerStream = null;
@@ -798,9 +797,7 @@ namespace garteBex.Lesson
                 Browser.waitForSaveState = false;
             }
 
-            IResourceRequestHandler handlerProc = null;
-
-            return handlerProc;
+            return null;
         }
 
         private static bool IsInsideFolder(string baseFolder, string fullPath)

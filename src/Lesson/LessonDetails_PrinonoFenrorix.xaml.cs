@@ -25,7 +25,6 @@ namespace garteBex.Lesson {
 
 		async Task LoadResults(ItemInfo courseItem) {
 			await Courses.LoadItemIcon(courseItem, true);
-			Image img = new Image();
 			BitmapImage icon = Helpers.GetIcon(focusItem.icon, "default_course_icon.png");
 			cmImage.Source = icon;
 
@@ -187,7 +186,7 @@ namespace garteBex.Lesson {
 				installButton.Content = Helpers.CreateIconButtonContent("appbar.page.download.png", Local.LK("LessonButtonUpdate") +
 					" " + Helpers.FormatFileSize(focusItem.size), false, false);
 			}
-			if (focusItem.type == 8) {
+			if (focusItem.type == ItemType.file) {
 				delButton.Visibility = System.Windows.Visibility.Collapsed;
 			}
 			cmInstall.Visibility = installIsVisible ? Visibility.Visible : Visibility.Collapsed;
@@ -305,7 +304,7 @@ namespace garteBex.Lesson {
 
 		public static async void Run(ItemInfo focusItem, int page = -1) {
 			// run as file
-			if (focusItem.type == 8) {
+			if (focusItem.type == ItemType.file) {
 				try {
 					string tmpPath = focusItem.id + Path.GetExtension(focusItem.title);
 					Helpers.OpenWithDefaultProgram(Path.GetFullPath(Path.Combine(App.appDataFolder, tmpPath)));
@@ -320,7 +319,7 @@ namespace garteBex.Lesson {
 			if (MessageBox.Show(Local.LK("LessonDeleteMessage"), Local.LK("LessonButtonDelete"),
 				MessageBoxButton.YesNo) == MessageBoxResult.Yes) {
 				// delete file in files view
-				if (focusItem.type == 8) {
+				if (focusItem.type == ItemType.file) {
 					try {
 						string tmpPath = focusItem.id + Path.GetExtension(focusItem.title);
 						File.Delete(Path.GetFullPath(Path.Combine(App.appDataFolder, tmpPath)));

@@ -57,7 +57,7 @@ namespace garteBex.Lesson
                     Validity.Visibility = Visibility.Collapsed;
                 }
                 installButton.IsEnabled = GetToInstallCount() > 0;
-                ConntentStrTitle.Text = Local.LK("CoursesTitle");
+                ContentTitle.Text = Local.LK("CoursesTitle");
                 CourseTitle.Text = focusItem.Name;
 
                 double totalsize = 0;
@@ -114,7 +114,7 @@ namespace garteBex.Lesson
             {
                 if (item != null)
                 {
-                    if (item.type == 9) // URL
+                    if (item.type == ItemType.link)
                     {
                         OpenLink(item.url);
                     }
@@ -154,8 +154,8 @@ namespace garteBex.Lesson
         {
             switch (item.type)
             {
-                case 3:
-                case 4:
+                case ItemType.lesson:
+                case ItemType.ebook:
                     if (!item.installInProgress && item.indexUrl.Length == 0 && !item.installError) count++;
                     break;
             }
@@ -174,8 +174,8 @@ namespace garteBex.Lesson
         {
             switch (item.type)
             {
-                case 3:
-                case 4:
+                case ItemType.lesson:
+                case ItemType.ebook:
                     if (item.installInProgress) count++;
                     break;
             }
@@ -191,24 +191,24 @@ namespace garteBex.Lesson
             return count;
         }
 
-        private void m_GetTotalIemsCount(ItemInfo item, ref int count)
+        private void m_GetTotalItemsCount(ItemInfo item, ref int count)
         {
             switch (item.type)
             {
-                case 3:
-                case 4:
+                case ItemType.lesson:
+                case ItemType.ebook:
                     count++;
                     break;
             }
             foreach (ItemInfo i in item.m_childItems)
             {
-                m_GetTotalIemsCount(i, ref count);
+                m_GetTotalItemsCount(i, ref count);
             }
         }
-        public int GetTotalIemsCount()
+        public int GetTotalItemsCount()
         {
             int count = 0;
-            m_GetTotalIemsCount(focusItem, ref count);
+            m_GetTotalItemsCount(focusItem, ref count);
             return count;
         }
 
@@ -216,8 +216,8 @@ namespace garteBex.Lesson
         {
             switch (item.type)
             {
-                case 3:
-                case 4:
+                case ItemType.lesson:
+                case ItemType.ebook:
                     item.installError = false;
                     if (!item.installInProgress && item.indexUrl.Length == 0)
                     {
@@ -243,8 +243,8 @@ namespace garteBex.Lesson
             if (downloadProcessesCount >= maxDownloadProcesses) return;
             switch (item.type)
             {
-                case 3:
-                case 4:
+                case ItemType.lesson:
+                case ItemType.ebook:
                     if (!item.installInProgress && item.indexUrl.Length == 0 && !item.installError)
                     {
                         if (item.view == null)
@@ -288,7 +288,7 @@ namespace garteBex.Lesson
                 prog.Background = new SolidColorBrush(ItemInfo.progressBackground);
                 prog.BorderBrush = new SolidColorBrush(ItemInfo.progressBackground);
                 prog.Foreground = new SolidColorBrush(ItemInfo.progressColor);
-                prog.Maximum = GetTotalIemsCount();
+                prog.Maximum = GetTotalItemsCount();
                 int downloadProcessesCount = GetInstallInProgressCount();
                 InstallAll(focusItem, ref downloadProcessesCount);
                 installInProgress = true;

@@ -47,7 +47,7 @@ namespace garteBex.Lesson
         {
             try
             {
-                ConntentStrTitle.Text = focusItem.Name;
+                ContentTitle.Text = focusItem.Name;
                 installButton.Content = Helpers.CreateIconButtonContent("appbar.page.download.png", Local.LK("LessonButtonInstall"));
                 if (focusItem.externalURL != null && focusItem.externalURL.Length > 0)
                 {
@@ -113,7 +113,7 @@ namespace garteBex.Lesson
             {
                 if (item != null)
                 {
-                    if (item.type == 9) // URL
+                    if (item.type == ItemType.link)
                     {
                         OpenLink(item.url);
                     }
@@ -137,7 +137,7 @@ namespace garteBex.Lesson
             {
                 if (item != null)
                 {
-                    if (item.type == 9) // URL
+                    if (item.type == ItemType.link)
                     {
                         OpenLink(item.url);
                     }
@@ -183,8 +183,8 @@ namespace garteBex.Lesson
         {
             switch (item.type)
             {
-                case 3:
-                case 4:
+                case ItemType.lesson:
+                case ItemType.ebook:
                     if (!item.installInProgress && item.indexUrl.Length == 0&&!item.installError) count++;
                     break;
             }
@@ -203,8 +203,8 @@ namespace garteBex.Lesson
         {
             switch (item.type)
             {
-                case 3:
-                case 4:
+                case ItemType.lesson:
+                case ItemType.ebook:
                     count++;
                     break;
             }
@@ -223,8 +223,8 @@ namespace garteBex.Lesson
         {
             switch (item.type)
             {
-                case 3:
-                case 4:
+                case ItemType.lesson:
+                case ItemType.ebook:
                     if(item.installInProgress) count++;
                     break;
             }
@@ -240,24 +240,24 @@ namespace garteBex.Lesson
             return count;
         }
 
-        private void m_GetTotalIemsCount(ItemInfo item, ref int count)
+        private void m_GetTotalItemsCount(ItemInfo item, ref int count)
         {
             switch (item.type)
             {
-                case 3:
-                case 4:
+                case ItemType.lesson:
+                case ItemType.ebook:
                     count++;
                     break;
             }
             foreach (ItemInfo i in item.m_childItems)
             {
-                m_GetTotalIemsCount(i, ref count);
+                m_GetTotalItemsCount(i, ref count);
             }
         }
-        public int GetTotalIemsCount()
+        public int GetTotalItemsCount()
         {
             int count = 0;
-            m_GetTotalIemsCount(focusItem, ref count);
+            m_GetTotalItemsCount(focusItem, ref count);
             return count;
         }
 
@@ -265,8 +265,8 @@ namespace garteBex.Lesson
         {
             switch (item.type)
             {
-            case 3:
-                case 4:
+            case ItemType.lesson:
+                case ItemType.ebook:
                     item.installError = false;
                     if (!item.installInProgress && item.indexUrl.Length == 0)
                     {
@@ -293,8 +293,8 @@ namespace garteBex.Lesson
             if (downloadProcessesCount >= maxDownloadProcesses) return;
             switch (item.type)
             {
-                case 3:
-                case 4:
+                case ItemType.lesson:
+                case ItemType.ebook:
                     if (!item.installInProgress && item.indexUrl.Length == 0 && !item.installError)
                     {
                         if (item.view == null)
@@ -334,7 +334,7 @@ namespace garteBex.Lesson
             }
             installButton.IsEnabled = false;
             ProgressBar prog = MainWindow.ShowWaitDialog(Local.LK("LessonsListInstallAllWaitText"), true, new RoutedEventHandler(BreakInstall), Local.LK("LessonsListInstallAllBreakButton"));
-            prog.Maximum = GetTotalIemsCount();
+            prog.Maximum = GetTotalItemsCount();
             int downloadProcessesCount = GetInstallInProgressCount();
             InstallAll(focusItem, ref downloadProcessesCount);
             installInProgress = true;

@@ -34,7 +34,7 @@ namespace garteBex.Lesson
             deviceNumber = cb.SelectedIndex;
         }
 
-        private void SelButton_Click(object sender, RoutedEventArgs e)
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             base.Close();
         }

@@ -30,7 +30,6 @@ namespace garteBex.Lesson
         private async Task LoadResults(ItemInfo courseItem)
         {
             await Courses.LoadItemIcon(courseItem, true);
-            Image img = new Image();
             var bitmapImage = Helpers.GetIcon(focusItem.icon, "default_course_icon.png");
             cmImage.Source = bitmapImage;
 
@@ -240,7 +239,7 @@ namespace garteBex.Lesson
             {
                 installButton.IsEnabled = true;
             }
-            if (focusItem.type == 8)// Файл, а не урок
+            if (focusItem.type == ItemType.file)// Файл, а не урок
             {
                 delButton.Visibility = Visibility.Collapsed;
             }
@@ -388,7 +387,7 @@ namespace garteBex.Lesson
         /// </summary>
         public async static void Run(ItemInfo focusItem, int page = -1)
         {
-            if (focusItem.type == 8)// Файл, а не урок
+            if (focusItem.type == ItemType.file)// Файл, а не урок
             {
                 try
                 {
@@ -410,7 +409,7 @@ namespace garteBex.Lesson
         {
             if (MessageBox.Show(Local.LK("LessonDeleteMessage"), Local.LK("LessonButtonDelete"), MessageBoxButton.YesNo) == MessageBoxResult.Yes)
             {
-                if (focusItem.type == 8)// Файл, а не урок
+                if (focusItem.type == ItemType.file)// Файл, а не урок
                 {
                     try
                     {
