@@ -88,8 +88,8 @@ namespace garteBex
 
                             // Only the exact string "true" enables the flag. Any other value, or a
                             // missing one, leaves it false.
-                            course.allow_to_upload_file = Courses.GetJSONValue(ind_json, "allow_to_upload_file", false) == "true" ? true : false;
-                            course.enable_text_editor = Courses.GetJSONValue(ind_json, "enable_text_editor", false) == "true" ? true : false;
+                            course.allow_to_upload_file = Courses.GetJSONValue(ind_json, "allow_to_upload_file", false) == "true";
+                            course.enable_text_editor = Courses.GetJSONValue(ind_json, "enable_text_editor", false) == "true";
 
                             if (course.enable_text_editor)
                             {
@@ -208,7 +208,7 @@ namespace garteBex
                         foreach (JsonValue val in ar)
                         {
                             ItemInfo course = new ItemInfo();
-                            course.type = 5;
+                            course.type = ItemType.assignment;
                             course.parent = m_assignments;
                             course.title = Courses.Unescape(Courses.GetJSONValue(val, "title", false));
                             course.lessonTitle = Courses.Unescape(Courses.GetJSONValue(val, "lesson_title", false));
@@ -234,8 +234,8 @@ namespace garteBex
                             course.expired = Courses.GetJSONValue(val, "expired", false);
                             course.pages = Courses.GetJSONValue(val, "pages", false);
                             course.icon = Courses.GetJSONValue(val, "icon", false);
-                            course.singleAccess = Courses.GetJSONValue(val, "assignment_is_single_access", false) == "true" ? true : false;
-                            course.blockAfterDueDate = Courses.GetJSONValue(val, "block_after_due_date", false) == "true" ? true : false;
+                            course.singleAccess = Courses.GetJSONValue(val, "assignment_is_single_access", false) == "true";
+                            course.blockAfterDueDate = Courses.GetJSONValue(val, "block_after_due_date", false) == "true";
 
                             course.teacher = Courses.GetJSONValue(val, "teacher_name", false);
                             course.className = Courses.GetJSONValue(val, "school_class_name", false);
@@ -282,7 +282,6 @@ namespace garteBex
                             while (!item.isDownloaded)
                             {
                                 await Task.Delay(500);
-                                continue;
                             }
                         }
 
@@ -361,9 +360,10 @@ namespace garteBex
         public async Task LoadUpdateAssFun(ItemInfo courseItem, bool download)
         {
             Courses.LoadItemIcon(courseItem, download);
-            // Type 5 is what the loaders in this class assign to assignment items. The root and
-            // any other items only get their icon loaded before recursion reaches their children.
-            if (courseItem.type == 5)
+            // ItemType.assignment is what the loaders in this class assign to assignment items. The
+            // root and any other items only get their icon loaded before recursion reaches their
+            // children.
+            if (courseItem.type == ItemType.assignment)
             {
                 string lessonFolder = ItemInfo.GetLessonFolder(courseItem.lessonId);
                 if (ZipHelper.FolderExists(App.appDataFolder, lessonFolder))
@@ -687,7 +687,7 @@ namespace garteBex
             {
                 ItemInfo courseItem = new ItemInfo();
 
-                courseItem.type = 5;
+                courseItem.type = ItemType.assignment;
                 courseItem.parent = parent;
 
                 courseItem.title = Courses.Unescape(Courses.GetAttribute(element, "lesson-title"));
@@ -717,8 +717,8 @@ namespace garteBex
                 courseItem.expired = Courses.GetAttribute(element, "expired");
                 courseItem.pages = Courses.GetAttribute(element, "pages");
                 courseItem.icon = Courses.GetAttribute(element, "lesson-icon");
-                courseItem.singleAccess = Courses.GetAttribute(element, "single-access") == "true" ? true : false;
-                courseItem.blockAfterDueDate = Courses.GetAttribute(element, "block-after-due-date") == "true" ? true : false;
+                courseItem.singleAccess = Courses.GetAttribute(element, "single-access") == "true";
+                courseItem.blockAfterDueDate = Courses.GetAttribute(element, "block-after-due-date") == "true";
 
 
 
@@ -824,7 +824,7 @@ namespace garteBex
 
             // Items of other types, or in another state, add no card. Their children are still
             // visited below.
-            if (root.type == 5 && root.stateCode == m_state)
+            if (root.type == ItemType.assignment && root.stateCode == m_state)
             {
                 Border bord = new Border();
                 // Submitted and completed assignments get a grey card. Every other state gets a

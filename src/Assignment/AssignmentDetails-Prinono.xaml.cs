@@ -73,8 +73,8 @@ namespace garteBex.Assignment
 
             MainInfoElements.Text = Local.LK("GlobalComponents");
             MainInfoElementsLibrary.Visibility = (focusItem.lessonId != null && focusItem.lessonId.Length > 0) ? Visibility.Visible : Visibility.Collapsed;
-            MainInfoElementsAttachment.Visibility = (focusItem.allow_to_upload_file == true) ? Visibility.Visible : Visibility.Collapsed;
-            MainInfoElementsSubject.Visibility = (focusItem.enable_text_editor == true) ? Visibility.Visible : Visibility.Collapsed;
+            MainInfoElementsAttachment.Visibility = focusItem.allow_to_upload_file ? Visibility.Visible : Visibility.Collapsed;
+            MainInfoElementsSubject.Visibility = focusItem.enable_text_editor ? Visibility.Visible : Visibility.Collapsed;
 
             BitmapImage icon1 = new BitmapImage();
             icon1.BeginInit();
@@ -158,9 +158,9 @@ namespace garteBex.Assignment
                 try { score = int.Parse(focusItem.score); }
                 catch { }
 
-                ResourceInfoCeckCountTitle.Text = Local.LK("LessonChecks");
-                ResourceInfoCeckCountValue.Text = checksCount.ToString();
-                ResourceInfoCeckCountValue.Foreground = new SolidColorBrush(ItemInfo.prinono_ForegroundColor);
+                ResourceInfoCheckCountTitle.Text = Local.LK("LessonChecks");
+                ResourceInfoCheckCountValue.Text = checksCount.ToString();
+                ResourceInfoCheckCountValue.Foreground = new SolidColorBrush(ItemInfo.prinono_ForegroundColor);
                 ResourceInfoErrorsCountTitle.Text = Local.LK("LessonErrors");
                 ResourceInfoErrorsCountValue.Text = errorsCount.ToString();
                 ResourceInfoErrorsCountValue.Foreground = new SolidColorBrush(ItemInfo.prinono_ForegroundColor);
@@ -514,7 +514,7 @@ namespace garteBex.Assignment
         {
             focusItem.essayText = EssayInfoText.Text;
             // Saving stays disabled for submitted, completed and archived assignments.
-            EssayInfoUpload.IsEnabled = (focusItem.stateCode == ItemInfo.ASS_STATE.SUBMITTED || focusItem.stateCode == ItemInfo.ASS_STATE.COMPLETED || focusItem.stateCode == ItemInfo.ASS_STATE.ARCHIVED) ? false : true;
+            EssayInfoUpload.IsEnabled = !(focusItem.stateCode == ItemInfo.ASS_STATE.SUBMITTED || focusItem.stateCode == ItemInfo.ASS_STATE.COMPLETED || focusItem.stateCode == ItemInfo.ASS_STATE.ARCHIVED);
             focusItem.essayTextChanged = true;
         }
 

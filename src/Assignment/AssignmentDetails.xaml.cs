@@ -110,8 +110,8 @@ namespace garteBex.Assignment
                 );
                 ResourceInfoIcon.Source = src;
                 ResourceInfoDescription.Text = focusItem.lessonDescription;
-                ResourceInfoCeckCountTitle.Text = Local.LK("LessonChecks");
-                ResourceInfoCeckCountValue.Text = focusItem.checksCount;
+                ResourceInfoCheckCountTitle.Text = Local.LK("LessonChecks");
+                ResourceInfoCheckCountValue.Text = focusItem.checksCount;
                 ResourceInfoErrorsCountTitle.Text = Local.LK("LessonErrors");
                 ResourceInfoErrorsCountValue.Text = focusItem.errorsCount;
                 ResourceInfoMistakesCountTitle.Text = Local.LK("LessonMistakes");
@@ -560,7 +560,7 @@ namespace garteBex.Assignment
             focusItem.essayText = EssayInfoText.Text;
             // Saving is allowed after an edit unless the state is submitted, completed or
             // archived.
-            EssayInfoUpload.IsEnabled = ((focusItem.stateCode == ItemInfo.ASS_STATE.SUBMITTED || focusItem.stateCode == ItemInfo.ASS_STATE.COMPLETED || focusItem.stateCode == ItemInfo.ASS_STATE.ARCHIVED) ? false : true);
+            EssayInfoUpload.IsEnabled = !(focusItem.stateCode == ItemInfo.ASS_STATE.SUBMITTED || focusItem.stateCode == ItemInfo.ASS_STATE.COMPLETED || focusItem.stateCode == ItemInfo.ASS_STATE.ARCHIVED);
             focusItem.essayTextChanged = true;
         }
 
