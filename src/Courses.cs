@@ -237,7 +237,7 @@ namespace garteBex
 
                     // For assignments the order matters: mark outgoing, then fetch both versions
                     // into state, then post state and results.
-                    if (item.type == 5)
+                    if (item.type == ItemType.assignment)
                     {
 
                         await Assignments.SetAssStateOutgoing(item);
@@ -321,8 +321,8 @@ namespace garteBex
             mainpanel.HorizontalAlignment = HorizontalAlignment.Left;
 
             
-            // One header per section, followed by a WrapPanel of cards. Only types 1 (cards) and 0
-            // (headers) are drawn, and other types are skipped.
+            // One header per section, followed by a WrapPanel of cards. Only courses (cards) and
+            // sections (headers) are drawn, and other types are skipped.
             foreach (SectionInfo section in courses.sections)
             {
                 TextBlock sectionName = new TextBlock();
@@ -347,18 +347,18 @@ namespace garteBex
 
                     switch (root.type)
                     {
-                        case 1:
+                        case ItemType.course:
 
                             Border bordr = new Border
                             {
-                                Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)255, (byte)255, (byte)255)),
+                                Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 255, 255)),
                                 BorderThickness = new Thickness(1, 1, 1, 1),
                                 Padding = new Thickness(6, 10, 6, 6),
                                 Margin = new Thickness(0, 0, 20, 20),
                             };
                             bordr.CornerRadius = new CornerRadius(5);
 
-                            bordr.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)200, (byte)200, (byte)200));
+                            bordr.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 200, 200, 200));
 
                             bordr.DataContext = root;
 
@@ -451,7 +451,7 @@ namespace garteBex
 
                             break;
 
-                        case 0:
+                        case ItemType.section:
                             TextBlock sectname = new TextBlock
                             {
                                 TextWrapping = TextWrapping.Wrap,
@@ -489,18 +489,18 @@ namespace garteBex
             {
                 switch (root.type)
                 {
-                    case 1:
+                    case ItemType.course:
 
                         Border bordr = new Border
                         {
-                            Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)255, (byte)255, (byte)255)),
+                            Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 255, 255)),
                             BorderThickness = new Thickness(1, 1, 1, 1),
                             Padding = new Thickness(6, 10, 6, 6),
 
                         };
                         bordr.CornerRadius = new CornerRadius(5);
 
-                        bordr.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)200, (byte)200, (byte)200));
+                        bordr.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 200, 200, 200));
 
                         ListViewItem gvi = new ListViewItem();
 
@@ -594,7 +594,7 @@ namespace garteBex
                         view.Items.Add(gvi);
                         break;
 
-                    case 0:
+                    case ItemType.section:
                         TextBlock sectname = new TextBlock
                         {
                             TextWrapping = TextWrapping.Wrap,
@@ -636,7 +636,7 @@ namespace garteBex
         }
         public static bool IsEbook(ItemInfo root)
         {
-            if (root.type == 4) return true;
+            if (root.type == ItemType.ebook) return true;
             else
             {
                 for (int i = 0; i < root.m_childItems.Count; i++)
@@ -672,8 +672,8 @@ namespace garteBex
         {
             try
             {
-                // Type 1 items are not drawn themselves, but their children are.
-                if (root.type != 1)
+                // Course items are not drawn themselves, but their children are.
+                if (root.type != ItemType.course)
                 {
 
                     Border bordr = new Border
@@ -749,9 +749,9 @@ namespace garteBex
 
                     switch (root.type)
                     {
-                        case 0:
-                        case 1:
-                        case 2:
+                        case ItemType.section:
+                        case ItemType.course:
+                        case ItemType.chapter:
 
 
                             txt.FontSize = root.rootChapter ? 20 : 16;
@@ -760,15 +760,15 @@ namespace garteBex
                             txt.TextWrapping = TextWrapping.Wrap;
                             txt.Height = updateScreen != null ? 75 : 55;
                             txt.VerticalAlignment = System.Windows.VerticalAlignment.Center;
-                            bordr.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)(root.rootChapter ? 100 : 150), (byte)255, (byte)255, (byte)255));//jasny bialy
+                            bordr.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)(root.rootChapter ? 100 : 150), 255, 255, 255));//jasny bialy
                             panelRight.Children.Add(txt);
                             break;
 
-                        case 3: //nauka
-                        case 4: //e-booki
+                        case ItemType.lesson: //nauka
+                        case ItemType.ebook: //e-booki
                             txt.FontSize = 16;
-                            bordr.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)255, (byte)255, (byte)255));//jasny bialy
-                            bordr.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)200, (byte)200, (byte)200));
+                            bordr.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 255, 255));//jasny bialy
+                            bordr.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 200, 200, 200));
                             if (root.indexUrl.Length > 0)
                             {
                                 txt.FontWeight = FontWeights.Bold;
@@ -859,10 +859,10 @@ namespace garteBex
 
                             break;
 
-                        case 8: //pliki
+                        case ItemType.file: //pliki
                             txt.FontSize = 16;
-                            bordr.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)255, (byte)255, (byte)255));//jasny bialy
-                            bordr.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)200, (byte)200, (byte)200));
+                            bordr.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 255, 255));//jasny bialy
+                            bordr.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 200, 200, 200));
                             if (root.indexUrl.Length > 0)
                             {
                                 txt.FontWeight = FontWeights.Bold;
@@ -871,10 +871,10 @@ namespace garteBex
                             panelRight.Children.Add(txt);
                             break;
 
-                        case 9: //url
+                        case ItemType.link: //url
                             txt.FontSize = 16;
-                            bordr.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)255, (byte)255, (byte)255));//jasny bialy
-                            bordr.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)200, (byte)200, (byte)200));
+                            bordr.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 255, 255));//jasny bialy
+                            bordr.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 200, 200, 200));
                             panelRight.Children.Add(txt);
                             break;
                     }
@@ -890,7 +890,7 @@ namespace garteBex
                     if (updateScreen == null) gvi.PreviewMouseLeftButtonDown += eventh;
                     gvi.DataContext = root;
                     // Course, section and chapter rows are headers and take no clicks.
-                    if (root.type == 1 || root.type == 0 || root.type == 2)
+                    if (root.type == ItemType.course || root.type == ItemType.section || root.type == ItemType.chapter)
                     {
                         gvi.IsHitTestVisible = false;
                     }
@@ -956,9 +956,9 @@ namespace garteBex
             switch (root.type)
             {
 
-                case 0:
-                case 1: //course
-                case 2: //chapter
+                case ItemType.section:
+                case ItemType.course: //course
+                case ItemType.chapter: //chapter
                     StackPanel stckpanel = new StackPanel();
 
                     stckpanel.Orientation = Orientation.Vertical;
@@ -967,30 +967,30 @@ namespace garteBex
                     // m_childItems.
                     for (int cc = 0; cc < root.m_childItems.Count; cc++)
                     {
-                        if (root.m_childItems[cc].type != 1 && root.m_childItems[cc].type != 0 && root.m_childItems[cc].type != 2) stckpanel.Children.Add(BuildCSExpandedView(root.m_childItems[cc], parentPage, eventh, ref pagesCount));
+                        if (root.m_childItems[cc].type != ItemType.course && root.m_childItems[cc].type != ItemType.section && root.m_childItems[cc].type != ItemType.chapter) stckpanel.Children.Add(BuildCSExpandedView(root.m_childItems[cc], parentPage, eventh, ref pagesCount));
                     }
                     for (int cc = 0; cc < root.m_childItems.Count; cc++)
                     {
-                        if (root.m_childItems[cc].type == 1 || root.m_childItems[cc].type == 0 || root.m_childItems[cc].type == 2) stckpanel.Children.Add(BuildCSExpandedView(root.m_childItems[cc], parentPage, eventh, ref pagesCount));
+                        if (root.m_childItems[cc].type == ItemType.course || root.m_childItems[cc].type == ItemType.section || root.m_childItems[cc].type == ItemType.chapter) stckpanel.Children.Add(BuildCSExpandedView(root.m_childItems[cc], parentPage, eventh, ref pagesCount));
                     }
                     // The course level is not wrapped in an expander. Sections and chapters are,
                     // and the last Init argument reflects whether the expander has children.
-                    if (root.type == 1)
+                    if (root.type == ItemType.course)
                     {
                         grd.Children.Add(stckpanel);
                     }
                     else
                     {
                         mExpander exp = new mExpander();
-                        exp.Init(root.Name, System.Windows.Media.Color.FromArgb((byte)255, (byte)255, (byte)255, (byte)255), ItemInfo.prinono_Blue, true, stckpanel, root.m_childItems.Count > 0);
+                        exp.Init(root.Name, System.Windows.Media.Color.FromArgb(255, 255, 255, 255), ItemInfo.prinono_Blue, true, stckpanel, root.m_childItems.Count > 0);
                         grd.Children.Add(exp);
                     }
 
 
                     break;
 
-                case 3: //nauka
-                case 4: //e-booki
+                case ItemType.lesson: //nauka
+                case ItemType.ebook: //e-booki
                     // pagesCount is shared through ref across the recursion and counts every leaf
                     // row: lessons, e-books, files and links.
                     pagesCount++;
@@ -1049,9 +1049,9 @@ namespace garteBex
                     // Define the Border.
                     Border myBorder = new Border
                     {
-                        Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)255, (byte)255, (byte)255)),
+                        Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 255, 255)),
                         BorderThickness = new Thickness(1.0),
-                        BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)230, (byte)230, (byte)230)),
+                        BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 230, 230, 230)),
                         Padding = new Thickness(0, 0, 6, 0),
                         Margin = new Thickness(0, 4, 0, 4),
                         Height = 36
@@ -1066,8 +1066,8 @@ namespace garteBex
 
                     break;
 
-                case 8: //pliki
-                case 9: //url
+                case ItemType.file: //pliki
+                case ItemType.link: //url
                     pagesCount++;
                     TextBlock fileName = new TextBlock
                     {
@@ -1102,9 +1102,9 @@ namespace garteBex
                     // Define the Border.
                     Border myBorder1 = new Border
                     {
-                        Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)255, (byte)255, (byte)255)),
+                        Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 255, 255)),
                         BorderThickness = new Thickness(1.0),
-                        BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb((byte)255, (byte)230, (byte)230, (byte)230)),
+                        BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 230, 230, 230)),
                         Padding = new Thickness(0, 0, 6, 0),
                         Margin = new Thickness(0, 4, 0, 4),
                         Height = 36
@@ -1778,7 +1778,7 @@ namespace garteBex
                 // Server state is fetched only for installed items.
                 if (courseItem.indexUrl.Length > 0)
                 {
-                    if (courseItem.type == 4)
+                    if (courseItem.type == ItemType.ebook)
                     {
                         await DownloadEBookState(courseItem);
                     }
@@ -1788,7 +1788,7 @@ namespace garteBex
                     }
                 }
                 // Results are fetched for e-books and lessons only. Files and links get none.
-                if (courseItem.type == 4)
+                if (courseItem.type == ItemType.ebook)
                 {
                     await DownloadEBookResults(courseItem);
                 }

@@ -104,9 +104,9 @@ namespace garteBex
             {
                 string stateFilename;
 
-                // Type 5 items use the assignment file keyed by lessonId; all others use the
-                // lesson file keyed by resourceID.
-                if (courseItem.type == 5)
+                // Assignments use the assignment file keyed by lessonId; all others use the lesson
+                // file keyed by resourceID.
+                if (courseItem.type == ItemType.assignment)
                     stateFilename = ItemInfo.GetAssStateFileName(courseItem.lessonId);
                 else
                     stateFilename = ItemInfo.GetLessonStateFileName(courseItem.resourceID);
@@ -128,7 +128,7 @@ namespace garteBex
             m_pages.Clear();
             string stateFilename;
 
-            if (courseItem.type == 5)
+            if (courseItem.type == ItemType.assignment)
                 stateFilename = ItemInfo.GetAssStateFileName(courseItem.lessonId);
             else
                 stateFilename = ItemInfo.GetLessonStateFileName(courseItem.resourceID);
@@ -240,7 +240,7 @@ namespace garteBex
             string lessonFolder;
             string stateFilename;
 
-            if (courseItem.type == 5)
+            if (courseItem.type == ItemType.assignment)
             {
                 stateFilename = ItemInfo.GetAssStateFileName(courseItem.lessonId);
                 lessonFolder = ItemInfo.GetLessonFolder(courseItem.lessonId);
