@@ -2454,7 +2454,7 @@ namespace garteBex
                     {
                         int encodeStrIdx = 0;
                         string data = "";
-                        String oryginalData = "";
+                        String originalData = "";
                         try
                         {
                             using (FileStream str = File.OpenRead(Path.GetFullPath(Path.Combine(App.appDataFolder, mcurriculumPath))))
@@ -2462,7 +2462,7 @@ namespace garteBex
                                 using (StreamReader sr = new StreamReader(str))
                                 {
                                     data = sr.ReadToEnd();
-                                    oryginalData = data;
+                                    originalData = data;
                                 }
                             }
                             // Only a fresh download, meaning a positive byte count, is rewritten
@@ -2554,7 +2554,7 @@ namespace garteBex
                         }
                         catch(Exception ex)
                         {
-                            logText += ",#33:" + ex.Message + ", data: " + data.Substring(0,20) + ", oryginalData: "+ oryginalData.Substring(0,20);
+                            logText += ",#33:" + ex.Message + ", data: " + data.Substring(0,20) + ", originalData: "+ originalData.Substring(0,20);
                             // A JSON parse failure ends the whole call at once and returns the log
                             // without using the remaining attempts.
                             return logText;
