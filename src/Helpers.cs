@@ -142,10 +142,8 @@ namespace garteBex
 
 		public static string GetNowUTCTime()
 		{
-			var utc0Date = System.DateTime.UtcNow;
 			// Seconds precision with no zone suffix.
-			string timeNow = utc0Date.ToString("yyyy-MM-ddTHH:mm:ss");
-			return timeNow;
+			return System.DateTime.UtcNow.ToString("yyyy-MM-ddTHH:mm:ss");
 		}
 
 		public static string StripHTML(string HTMLText)
@@ -153,8 +151,7 @@ namespace garteBex
 			HTMLText = HTMLText.Replace("<br/>", "\n");
 			// Only these entities are handled, and "&nbsp;" is removed rather than turned into a
 			// space. '.' does not match a newline, so a tag spanning lines is kept.
-			string res = Regex.Replace(HTMLText.Replace("&nbsp;", String.Empty), @"<.*?>", String.Empty).Replace("&quot;", "\"").Replace("&oacute;", "ó");
-			return res;
+			return Regex.Replace(HTMLText.Replace("&nbsp;", String.Empty), @"<.*?>", String.Empty).Replace("&quot;", "\"").Replace("&oacute;", "ó");
 		}
 		public static string Utf8ToUtf16(string utf8String)
 		{

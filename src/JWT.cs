@@ -63,7 +63,7 @@ internal class JWT
     public static async System.Threading.Tasks.Task<bool> ObtainToken()
     {
         // Renewal order: a deeplink session first tries its refresh token and falls back to name
-        // and password if that fails. A tokenType.evsanor session uses only the tokenId exchange
+        // and password if that fails. A tokenType.pearson session uses only the tokenId exchange
         // and has no fallback. Any exception yields false.
         try
         {
@@ -71,7 +71,7 @@ internal class JWT
             {
                 if (await LoginByToken(refreshToken)) return true;
             }
-            if (tokenType == tokenType.evsanor)
+            if (tokenType == tokenType.pearson)
             {
                 return (await JWTTokenByPearsonToken());
             }
@@ -110,7 +110,7 @@ internal class JWT
             {
                 System.Json.JsonValue json = System.Json.JsonValue.Parse(mcourserResp.data);
                 token = Courses.GetJSONValue(json, "token", false);
-                tokenType = tokenType.evsanor;
+                tokenType = tokenType.pearson;
                 return true;
             }
         }
@@ -495,8 +495,8 @@ internal class JWT
                             if (presponse.isSuccess)
                             {
                                 var pjson = System.Json.JsonValue.Parse(presponse.data);
-                                string ststus = Courses.GetJSONValue(pjson, "status", false);
-                                if (ststus == "OK") return false;
+                                string status = Courses.GetJSONValue(pjson, "status", false);
+                                if (status == "OK") return false;
                             }                        
                         }
                         return true;

@@ -7,7 +7,7 @@ namespace garteBex
 {
   class ZipHelper
   {
-    public static async Task UnZipFile(string sourceFile, string destinationDirectoryFullPath, DownloadProcess installhandler = null, string filePrefix = null, string replaseFrom = null, string replaseTo = null)
+    public static async Task UnZipFile(string sourceFile, string destinationDirectoryFullPath, DownloadProcess installhandler = null, string filePrefix = null, string replaceFrom = null, string replaceTo = null)
     {
       MainWindow.installInProgressCounter++;
       try
@@ -23,9 +23,9 @@ namespace garteBex
           {
             count++;
             string fileDestinationPath = Path.GetFullPath(Path.Combine(destinationDirectoryFullPath, (filePrefix != null ? filePrefix : "") + entry.FullName));
-            if (replaseFrom != null && replaseTo != null)
+            if (replaceFrom != null && replaceTo != null)
             {
-              fileDestinationPath = fileDestinationPath.Replace(replaseFrom, replaseTo);
+              fileDestinationPath = fileDestinationPath.Replace(replaceFrom, replaceTo);
             }
 
             if (!fileDestinationPath.StartsWith(destinationRoot, StringComparison.OrdinalIgnoreCase))

@@ -8,6 +8,6 @@ namespace garteBex
             undefined = 0,
             passAndLogin = 1,
             deeplink = 2,
-            evsanor = 3
+            pearson = 3
         };
 }
