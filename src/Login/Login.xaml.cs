@@ -58,10 +58,10 @@ namespace garteBex.Login
             Progress.Foreground = new SolidColorBrush(ItemInfo.progressColor);
             Progress.Background = new SolidColorBrush(Color.FromArgb(255,200,200,200));
 
-            Linkl.Text = "www.publisher.example";
+            PublisherLink.Text = "www.publisher.example";
             if(CultureInfo.CurrentCulture.TwoLetterISOLanguageName== "pl")
             {
-                Linkl.Text = "www.publisher-pl.example";
+                PublisherLink.Text = "www.publisher-pl.example";
             }
 
             if(JWT.tokenType==tokenType.deeplink)
@@ -225,7 +225,7 @@ namespace garteBex.Login
 
         #region Login
         
-        private void Linkl_Click(object sender, RoutedEventArgs e)
+        private void PublisherLink_Click(object sender, RoutedEventArgs e)
         {
             String lnk = "http://www.publisher.example";
             if (CultureInfo.CurrentCulture.TwoLetterISOLanguageName == "pl")
