@@ -18,14 +18,14 @@ namespace garteBex.Login
             PageTitle.Text = Local.LK("SettingsServerAddServerTitle");
             InfoText.Text = Local.LK("SettingsServerAddServerDescr");
             serverNameLabel.Text = Local.LK("SettingsServerAddServerNameLabel");
-            serverAddresNameLabel.Text = Local.LK("SettingsServerAddServerAddressLabel");
+            serverAddressLabel.Text = Local.LK("SettingsServerAddServerAddressLabel");
             addServer.Content = Helpers.CreateIconButtonContent("appbar.check.png", Local.LK("SettingsServerAddServerAddButton"));
         }
 
         private void AddServer_Click(object sender, RoutedEventArgs e)
         {
             // The button's enabled rule only checks lengths, so the address is parsed again here.
-            if (serverName.Text.Length > 0 && Helpers.TryGetUri(serverAddres.Text, out Uri uri))
+            if (serverName.Text.Length > 0 && Helpers.TryGetUri(serverAddress.Text, out Uri uri))
             {
                 wrongUrlMessage.Visibility = Visibility.Collapsed;
                 // A null result is reported as an existing server and the dialog stays open.
@@ -45,14 +45,14 @@ namespace garteBex.Login
             return;
         }
 
-        private void ServerAddres_TextChanged(object sender, TextChangedEventArgs e)
+        private void ServerAddress_TextChanged(object sender, TextChangedEventArgs e)
         {
-            addServer.IsEnabled = serverName.Text.Length > 0 && serverAddres.Text.Length > 8;
+            addServer.IsEnabled = serverName.Text.Length > 0 && serverAddress.Text.Length > 8;
         }
 
         private void ServerName_TextChanged(object sender, TextChangedEventArgs e)
         {
-            addServer.IsEnabled = serverName.Text.Length > 0 && serverAddres.Text.Length > 8;
+            addServer.IsEnabled = serverName.Text.Length > 0 && serverAddress.Text.Length > 8;
         }
 
     }
