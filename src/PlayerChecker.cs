@@ -9,7 +9,7 @@ namespace garteBex
 {
     class PlayerChecker
     {
-        public static string instalErrorMsg = "Error instal player:";
+        public static string installErrorMsg = "Error instal player:";
         private static string playerFolder = "icplayer";
 
         // Проверяем плейер
@@ -129,7 +129,7 @@ namespace garteBex
                 }
                 if (!isinstalled)
                 {
-                    logText += instalErrorMsg+url;
+                    logText += installErrorMsg+url;
                 }
             }
             else

@@ -501,7 +501,7 @@ namespace garteBex.Login
 
             mt = DateTime.Now;
             logText +=await PlayerChecker.CheckPlayer(App.currentServerApi, this);
-            if (logText.IndexOf(PlayerChecker.instalErrorMsg) > 0)
+            if (logText.IndexOf(PlayerChecker.installErrorMsg) > 0)
                 logText +=await PlayerChecker.CheckPlayer("https://curriculum-server.example/api/", this);  // ponowna proba z serwera zapasowego, np. gdy wylaczony serwer glowny
             logText += "-t3=" + (DateTime.Now - mt).TotalSeconds.ToString("N2") + "s.";
             mt = DateTime.Now;
