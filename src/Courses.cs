@@ -871,7 +871,7 @@ namespace garteBex
                             panelRight.Children.Add(txt);
                             break;
 
-                        case ItemType.link: //url
+                        case ItemType.link:
                             txt.FontSize = 16;
                             bordr.Background = new System.Windows.Media.SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 255, 255, 255));//jasny bialy
                             bordr.BorderBrush = new SolidColorBrush(System.Windows.Media.Color.FromArgb(255, 200, 200, 200));
@@ -957,8 +957,8 @@ namespace garteBex
             {
 
                 case ItemType.section:
-                case ItemType.course: //course
-                case ItemType.chapter: //chapter
+                case ItemType.course:
+                case ItemType.chapter:
                     StackPanel stckpanel = new StackPanel();
 
                     stckpanel.Orientation = Orientation.Vertical;
@@ -1067,7 +1067,7 @@ namespace garteBex
                     break;
 
                 case ItemType.file: //pliki
-                case ItemType.link: //url
+                case ItemType.link:
                     pagesCount++;
                     TextBlock fileName = new TextBlock
                     {
